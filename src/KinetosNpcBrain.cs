@@ -15,7 +15,7 @@ namespace KinetosNPC
     /// in reaction to hits, plays hit, bone-crack and footstep sounds, flashes the body
     /// material on damage, and triggers bone fractures.
     /// </summary>
-    public class KinetosNpcBrain : MonoBehaviour
+    public partial class KinetosNpcBrain : MonoBehaviour
     {
         private const int WorldHitMask = -2081194553;
         private const int FractureAttackMask = 57;

@@ -8,6 +8,9 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(KinetosNPC.KinetosNpcMod), KinetosNPC.KinetosNpcMod.ModName, KinetosNPC.KinetosNpcMod.ModVersion, KinetosNPC.KinetosNpcMod.ModAuthor)]
+[assembly: MelonGame(null, null)]
+
 namespace KinetosNPC
 {
     /// <summary>
@@ -102,17 +105,17 @@ namespace KinetosNPC
             // Spawning Functions
             _mainPage.CreateFunction("Spawn Kinetos NPC", colorCyan, () =>
             {
-                KinetosNpcBuilder.SpawnInFrontOfPlayer(aiMode: null, colorStyle: null, heightOffset: 2.2f, lateralOffsetCm: 0f);
+                KinetosNpcBuilder.SpawnInFrontOfPlayer(aiOverride: null, colorOverride: null, distanceAhead: 2.2f, angleOffsetDeg: 0f);
             });
 
             _mainPage.CreateFunction("Spawn Squad (4x)", colorGold, () =>
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    // This spaces four NPCs 32 cm apart, centred on the player's line: i = 0..3
-                    // gives -48, -16, 16 and 48 cm.
+                    // This spaces four NPCs 32 degrees apart, centred on the player's line: i = 0..3
+                    // gives -48, -16, 16 and 48 degrees.
                     float lateralOffset = (i - 1.5f) * 32.0f; // Spread them out side-by-side
-                    KinetosNpcBuilder.SpawnInFrontOfPlayer(aiMode: null, colorStyle: null, heightOffset: 2.7f, lateralOffsetCm: lateralOffset);
+                    KinetosNpcBuilder.SpawnInFrontOfPlayer(aiOverride: null, colorOverride: null, distanceAhead: 2.7f, angleOffsetDeg: lateralOffset);
                 }
             });
 

@@ -1,0 +1,244 @@
+// Stand-in for BoneLib: the player's rig references, level load hooks, the BoneMenu page tree
+// (pressed by label from the host) and toast notifications (printed to the console).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
+
+namespace BoneLib
+{
+    /// <summary>The local player's rig. The host sets these when it builds the player.</summary>
+    public static class Player
+    {
+        public static RigManager RigManager { get; set; }
+        public static PhysicsRig PhysicsRig { get; set; }
+        public static Transform Head { get; set; }
+        public static Hand LeftHand { get; set; }
+        public static Hand RightHand { get; set; }
+    }
+
+    public struct LevelInfo
+    {
+        public string title;
+
+        public LevelInfo(string title) => this.title = title;
+    }
+
+    public static class Hooking
+    {
+        public static event Action<LevelInfo> OnLevelLoaded;
+        public static event Action OnLevelUnloaded;
+
+        // Host side: the example calls these where the game would finish or leave a scene.
+        public static void FireLevelLoaded(LevelInfo info) => OnLevelLoaded?.Invoke(info);
+        public static void FireLevelUnloaded() => OnLevelUnloaded?.Invoke();
+    }
+
+    public static class HelperMethods
+    {
+        /// <summary>The stand-in host is never the Quest build.</summary>
+        public static bool IsAndroid() => false;
+    }
+}
+
+namespace BoneLib.BoneMenu
+{
+    public class Page
+    {
+        private readonly List<Page> _subPages = new();
+
+        /// <summary>The top of the menu; mods hang their pages here.</summary>
+        public static Page Root { get; } = new Page("Root", Color.white);
+
+        public Page(string name, Color color, int maxElements = 0)
+        {
+            Name = name;
+            Color = color;
+            MaxElements = maxElements;
+        }
+
+        public string Name { get; }
+        public Color Color { get; }
+        /// <summary>0 means no limit (the real menu splits long pages; this one never does).</summary>
+        public int MaxElements { get; }
+        public List<Element> Elements { get; } = new();
+
+        public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
+        {
+            var page = new Page(name, color, maxElements);
+            _subPages.Add(page);
+            if (createLink) Elements.Add(new PageLinkElement(name, color, page));
+            return page;
+        }
+
+        public FunctionElement CreateFunction(string name, Color color, Action callback) =>
+            Add(new FunctionElement(name, color, callback));
+
+        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) =>
+            Add(new BoolElement(name, color, startValue, callback));
+
+        public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float min, float max, Action<float> callback) =>
+            Add(new FloatElement(name, color, startValue, increment, min, max, callback));
+
+        public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback) =>
+            Add(new EnumElement(name, color, startValue, callback));
+
+        /// <summary>
+        /// The first element with this label (case-insensitive): this page's own elements first,
+        /// then each sub page in creation order, depth-first. Null when there is none.
+        /// </summary>
+        public Element FindElement(string label)
+        {
+            foreach (var element in Elements)
+                if (string.Equals(element.ElementName, label, StringComparison.OrdinalIgnoreCase)) return element;
+            foreach (var page in _subPages)
+                if (page.FindElement(label) is Element found) return found;
+            return null;
+        }
+
+        private T Add<T>(T element) where T : Element
+        {
+            Elements.Add(element);
+            return element;
+        }
+    }
+
+    public abstract class Element
+    {
+        protected Element(string name, Color color)
+        {
+            ElementName = name;
+            ElementColor = color;
+        }
+
+        public string ElementName { get; }
+        public Color ElementColor { get; }
+
+        /// <summary>
+        /// What the host does when the player presses this element. A value sets the element;
+        /// null steps it. Bad values throw FormatException or ArgumentException.
+        /// </summary>
+        public abstract void Press(string? value);
+    }
+
+    public sealed class FunctionElement : Element
+    {
+        private readonly Action _callback;
+
+        public FunctionElement(string name, Color color, Action callback) : base(name, color) => _callback = callback;
+
+        public override void Press(string? value) => _callback?.Invoke();
+    }
+
+    public sealed class BoolElement : Element
+    {
+        private readonly Action<bool> _callback;
+
+        public BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color)
+        {
+            Value = startValue;
+            _callback = callback;
+        }
+
+        public bool Value { get; private set; }
+
+        public override void Press(string? value)
+        {
+            Value = value == null ? !Value : bool.Parse(value.Trim());
+            _callback?.Invoke(Value);
+        }
+    }
+
+    public sealed class FloatElement : Element
+    {
+        private readonly Action<float> _callback;
+
+        public FloatElement(string name, Color color, float startValue, float increment, float min, float max, Action<float> callback)
+            : base(name, color)
+        {
+            Value = startValue;
+            Increment = increment;
+            MinValue = min;
+            MaxValue = max;
+            _callback = callback;
+        }
+
+        public float Value { get; private set; }
+        public float Increment { get; }
+        public float MinValue { get; }
+        public float MaxValue { get; }
+
+        public override void Press(string? value)
+        {
+            float next = value == null
+                ? Value + Increment
+                : float.Parse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
+            Value = Math.Clamp(next, MinValue, MaxValue);
+            _callback?.Invoke(Value);
+        }
+    }
+
+    public sealed class EnumElement : Element
+    {
+        private readonly Action<Enum> _callback;
+        private readonly Type _enumType;
+
+        public EnumElement(string name, Color color, Enum startValue, Action<Enum> callback) : base(name, color)
+        {
+            Value = startValue;
+            _enumType = startValue.GetType();
+            _callback = callback;
+        }
+
+        public Enum Value { get; private set; }
+
+        public override void Press(string? value)
+        {
+            Array members = Enum.GetValues(_enumType);
+            if (value == null)
+            {
+                int index = Array.IndexOf(members, Value);
+                Value = (Enum)members.GetValue((index + 1) % members.Length);
+            }
+            else
+            {
+                // Matched against the names, since Enum.Parse would also take numbers and comma lists.
+                string name = Array.Find(Enum.GetNames(_enumType), n => string.Equals(n, value.Trim(), StringComparison.OrdinalIgnoreCase))
+                    ?? throw new ArgumentException($"'{value}' is not a member of {_enumType.Name}.");
+                Value = (Enum)Enum.Parse(_enumType, name);
+            }
+            _callback?.Invoke(Value);
+        }
+    }
+
+    /// <summary>Opens a sub page in the real menu; pressing it here does nothing.</summary>
+    public sealed class PageLinkElement : Element
+    {
+        public PageLinkElement(string name, Color color, Page page) : base(name, color) => LinkedPage = page;
+
+        public Page LinkedPage { get; }
+
+        public override void Press(string? value) { }
+    }
+}
+
+namespace BoneLib.Notifications
+{
+    public enum NotificationType { Information, Warning, Error, Success }
+
+    public class Notification
+    {
+        public string Title { get; set; }
+        public string Message { get; set; }
+        public NotificationType Type { get; set; }
+        public float PopupLength { get; set; } = 2f;
+        public bool ShowTitleOnPopup { get; set; }
+    }
+
+    public static class Notifier
+    {
+        public static void Send(Notification notification) =>
+            Console.WriteLine($"[toast] {notification.Title}: {notification.Message}");
+    }
+}

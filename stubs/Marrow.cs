@@ -1,0 +1,196 @@
+// Stand-in for the Marrow SDK (SLZ's game framework, as Il2CppInterop exposes it): the player rig,
+// hands, combat attacks and the hit receiver the mod patches, and the grip / interactable types the
+// mod configures on NPC limbs. Only fields the mod touches; none of the game's grab logic.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppSLZ.Marrow.Combat;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Interaction;
+using UnityEngine;
+
+namespace Il2CppSLZ.Marrow.Data
+{
+    /// <summary>
+    /// Kinds of attack, combinable. The values are this stand-in's own: the mod tests
+    /// Piercing | Slicing | Stabbing | Fire (mask 57) as "may fracture".
+    /// </summary>
+    [Flags]
+    public enum AttackType
+    {
+        None = 0,
+        Piercing = 1,
+        Blunt = 2,
+        Slicing = 4,
+        Stabbing = 8,
+        Fire = 16,
+        Explosive = 32,
+        Electric = 64,
+    }
+}
+
+namespace Il2CppSLZ.Marrow.Combat
+{
+    /// <summary>One weapon hit as Marrow hands it to ImpactProperties.</summary>
+    public class Attack
+    {
+        public float damage;
+        public Vector3 direction;
+        public Vector3 normal;
+        public Vector3 origin;
+        public AttackType attackType;
+        public Collider collider;
+    }
+}
+
+namespace Il2CppSLZ.Marrow.SceneStreaming
+{
+    /// <summary>Only here so the mod's `using Il2CppSLZ.Marrow.SceneStreaming;` compiles.</summary>
+    public static class SceneStreamer { }
+}
+
+namespace Il2CppSLZ.Marrow.Interaction
+{
+    public class MarrowEntity : MonoBehaviour { }
+
+    public class MarrowBody : MonoBehaviour { }
+}
+
+namespace Il2CppSLZ.Marrow
+{
+    public class RigManager : MonoBehaviour { }
+
+    public class PhysicsRig : MonoBehaviour
+    {
+        public Transform m_head;
+        public PhysTorso torso;
+    }
+
+    public class PhysTorso
+    {
+        public Rigidbody rbPelvis;
+    }
+
+    public class Hand : MonoBehaviour
+    {
+        /// <summary>The grip object this hand holds now; null when empty. The host sets it.</summary>
+        public GameObject m_CurrentAttachedGO;
+        /// <summary>The hand's own body, whose velocity a release throws with.</summary>
+        public Rigidbody rb;
+    }
+
+    /// <summary>Marrow's hit receiver on a collider's object.</summary>
+    public class ImpactProperties : MonoBehaviour
+    {
+        /// <summary>The last attack received; stands for the game's own hit handling.</summary>
+        public Attack LastAttack { get; private set; }
+
+        // Never inlined, so the mod's Harmony postfix on it always runs.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReceiveAttack(Attack attack)
+        {
+            LastAttack = attack;
+        }
+    }
+
+    /// <summary>A hand pose asset; the stand-in carries no pose data.</summary>
+    public class HandPose : ScriptableObject { }
+
+    [Flags]
+    public enum InteractionOptions
+    {
+        None = 0,
+        Grippable = 1,
+        Hoverable = 2,
+        CanGripOnAwake = 4,
+    }
+
+    public class Grip : MonoBehaviour
+    {
+        public MarrowEntity _marrowEntity;
+        public Transform targetTransform;
+        public bool isThrowable;
+        public bool ignoreGripTargetOnAttach;
+        public InteractionOptions gripOptions;
+        public float priority = 1f;
+        public float minBreakForce;
+        public float maxBreakForce;
+        public float defaultGripDistance;
+        public HandPose handPose;
+        public Il2CppReferenceArray<Collider> gripColliders;
+        public Il2CppReferenceArray<Collider> additionalGripColliders;
+        public AnimationCurve handleAmplifyCurve;
+    }
+
+    public class BoxGrip : Grip
+    {
+        [Flags]
+        public enum Faces { None = 0, Forward = 1, Back = 2, Up = 4, Down = 8, Left = 16, Right = 32, All = 63 }
+
+        // Edge and corner members are named by the two or three faces they join.
+        [Flags]
+        public enum Edges { None = 0, ForwardUp = 1, ForwardDown = 2, BackUp = 4, BackDown = 8, All = 15 }
+
+        [Flags]
+        public enum Corners { None = 0, ForwardUpLeft = 1, ForwardUpRight = 2, BackDownLeft = 4, BackDownRight = 8, All = 15 }
+
+        public Vector3 primaryMovementAxis;
+        public Vector3 secondaryMovementAxis;
+        public float rotationLimit;
+        public float rotationPriorityBuffer;
+        public bool targetFlipOnPrimaryAxis;
+        public bool targetFlipOnTertiaryAxis;
+        public float sandwichSize;
+        public float edgePadding;
+
+        public HandPose sandwichHandPose;
+        public bool canBeSandwichedGrabbed;
+        public HandPose edgeHandPose;
+        public float edgeHandPoseRadius;
+        public bool canBeEdgeGrabbed;
+        public HandPose cornerHandPose;
+        public float cornerHandPoseRadius;
+        public bool canBeCornerGrabbed;
+        public HandPose faceHandPose;
+        public float faceHandPoseRadius;
+        public bool canBeFaceGrabbed;
+
+        public Faces enabledFaces;
+        public Edges enabledEdges;
+        public Corners enabledCorners;
+        public Faces forceGrabFace;
+        public Faces forceGrabTop;
+
+        // Cached copies of the BoxCollider's shape.
+        public BoxCollider _boxCollider;
+        public Vector3 _boxCenter;
+        public Vector3 _boxSize;
+        public Vector3 _boxExtents;
+        public Bounds _bounds;
+    }
+
+    /// <summary>Lets a grip be pulled to the hand from a distance.</summary>
+    public class ForcePullGrip : MonoBehaviour
+    {
+        public Grip _grip;
+        public float maxSpeed;
+    }
+
+    /// <summary>The interactable a set of grips belongs to.</summary>
+    public class InteractableHost : MonoBehaviour
+    {
+        public MarrowEntity marrowEntity;
+        public MarrowBody _marrowBody;
+        public bool ignoreBodyOnGrab;
+        public List<Grip> _grips = new();
+
+        /// <summary>Collects the Grip components under parent (itself included) into _grips.</summary>
+        public void DecorateHostOnChildGrips(Transform parent)
+        {
+            if (parent == null) return;
+            foreach (Grip grip in parent.GetComponentsInChildren<Grip>())
+                if (!_grips.Contains(grip)) _grips.Add(grip);
+        }
+    }
+}
