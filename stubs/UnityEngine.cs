@@ -1482,9 +1482,9 @@ namespace UnityEngine
             {
                 method.Invoke(target, method.GetParameters().Length == 0 ? null : new[] { arg });
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                Console.WriteLine($"[error] {target.GetType().Name}.{message} on '{target.name}': {e.InnerException}");
+                Console.WriteLine($"[error] {target.GetType().Name}.{message} on '{target.name}': {(e as TargetInvocationException)?.InnerException ?? e}");
             }
         }
 
