@@ -21,8 +21,6 @@ namespace BoneLib
     public struct LevelInfo
     {
         public string title;
-
-        public LevelInfo(string title) => this.title = title;
     }
 
     public static class Hooking
@@ -49,45 +47,32 @@ namespace BoneLib.BoneMenu
         private readonly List<Page> _subPages = new();
 
         /// <summary>The top of the menu; mods hang their pages here.</summary>
-        public static Page Root { get; } = new Page("Root", Color.white);
+        public static Page Root { get; } = new Page();
 
-        public Page(string name, Color color, int maxElements = 0)
-        {
-            Name = name;
-            Color = color;
-            MaxElements = maxElements;
-        }
-
-        public string Name { get; }
-        public Color Color { get; }
-        /// <summary>0 means no limit (the real menu splits long pages; this one never does).</summary>
-        public int MaxElements { get; }
         public List<Element> Elements { get; } = new();
 
-        public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
+        // Colours and the element limit are taken but not kept: nothing is drawn here.
+        public Page CreatePage(string name, Color color, int maxElements, bool createLink)
         {
-            var page = new Page(name, color, maxElements);
+            var page = new Page();
             _subPages.Add(page);
-            if (createLink) Elements.Add(new PageLinkElement(name, color, page));
+            if (createLink) Elements.Add(new PageLinkElement(name, page));
             return page;
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback) =>
-            Add(new FunctionElement(name, color, callback));
+            Add(new FunctionElement(name, callback));
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) =>
-            Add(new BoolElement(name, color, startValue, callback));
+            Add(new BoolElement(name, startValue, callback));
 
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float min, float max, Action<float> callback) =>
-            Add(new FloatElement(name, color, startValue, increment, min, max, callback));
+            Add(new FloatElement(name, startValue, increment, min, max, callback));
 
         public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback) =>
-            Add(new EnumElement(name, color, startValue, callback));
+            Add(new EnumElement(name, startValue, callback));
 
-        /// <summary>
-        /// The first element with this label (case-insensitive): this page's own elements first,
-        /// then each sub page in creation order, depth-first. Null when there is none.
-        /// </summary>
+        /// <summary>The first element with this label (any case): own elements, then sub pages depth-first; null if none.</summary>
         public Element FindElement(string label)
         {
             foreach (var element in Elements)
@@ -106,19 +91,11 @@ namespace BoneLib.BoneMenu
 
     public abstract class Element
     {
-        protected Element(string name, Color color)
-        {
-            ElementName = name;
-            ElementColor = color;
-        }
+        protected Element(string name) => ElementName = name;
 
         public string ElementName { get; }
-        public Color ElementColor { get; }
 
-        /// <summary>
-        /// What the host does when the player presses this element. A value sets the element;
-        /// null steps it. Bad values throw FormatException or ArgumentException.
-        /// </summary>
+        /// <summary>A press from the host: a value sets the element, null steps it; bad values throw.</summary>
         public abstract void Press(string? value);
     }
 
@@ -126,7 +103,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action _callback;
 
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) => _callback = callback;
+        public FunctionElement(string name, Action callback) : base(name) => _callback = callback;
 
         public override void Press(string? value) => _callback?.Invoke();
     }
@@ -135,7 +112,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> _callback;
 
-        public BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool startValue, Action<bool> callback) : base(name)
         {
             Value = startValue;
             _callback = callback;
@@ -154,8 +131,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<float> _callback;
 
-        public FloatElement(string name, Color color, float startValue, float increment, float min, float max, Action<float> callback)
-            : base(name, color)
+        public FloatElement(string name, float startValue, float increment, float min, float max, Action<float> callback) : base(name)
         {
             Value = startValue;
             Increment = increment;
@@ -184,7 +160,7 @@ namespace BoneLib.BoneMenu
         private readonly Action<Enum> _callback;
         private readonly Type _enumType;
 
-        public EnumElement(string name, Color color, Enum startValue, Action<Enum> callback) : base(name, color)
+        public EnumElement(string name, Enum startValue, Action<Enum> callback) : base(name)
         {
             Value = startValue;
             _enumType = startValue.GetType();
@@ -215,7 +191,7 @@ namespace BoneLib.BoneMenu
     /// <summary>Opens a sub page in the real menu; pressing it here does nothing.</summary>
     public sealed class PageLinkElement : Element
     {
-        public PageLinkElement(string name, Color color, Page page) : base(name, color) => LinkedPage = page;
+        public PageLinkElement(string name, Page page) : base(name) => LinkedPage = page;
 
         public Page LinkedPage { get; }
 

@@ -66,20 +66,12 @@ namespace Il2CppRootMotion.FinalIK
         public float clampWeightHead = 0.5f;
         public float IKPositionWeight;
         public Vector3 IKPosition;
-        private Il2CppReferenceArray<Transform> _spine;
         private Transform _head;
-        private Il2CppReferenceArray<Transform> _eyes;
-        private Transform _root;
 
-        public void SetChain(Il2CppReferenceArray<Transform> spine, Transform head, Il2CppReferenceArray<Transform> eyes, Transform root)
-        {
-            _spine = spine;
-            _head = head;
-            _eyes = eyes;
-            _root = root;
-        }
+        // Only the head is solved; spine, eyes and root are taken but not used.
+        public void SetChain(Il2CppReferenceArray<Transform> spine, Transform head, Il2CppReferenceArray<Transform> eyes, Transform root) => _head = head;
 
-        /// <summary>Turns only the head (spine and eyes are kept but not solved), keeping world up.</summary>
+        /// <summary>Turns the head toward IKPosition by its weight, keeping world up.</summary>
         public void Update()
         {
             if (_head == null) return;
@@ -103,8 +95,7 @@ namespace Il2CppRootMotion.FinalIK
             solver.rightFootEffector.bone = references.rightFoot;
         }
 
-        // Like FinalIK, an enabled component solves after animation each frame (the host loop
-        // sends LateUpdate to enabled behaviours only).
+        // Like FinalIK, an enabled component solves after animation each frame.
         private void LateUpdate() => solver.Update();
     }
 

@@ -2,15 +2,11 @@
 // IL2CPP game): plain managed wrappers with a fake native pointer, type registration, Il2CppType
 // and the reference array, only the members the mod, the example and tests call.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
-    /// <summary>
-    /// Base of every wrapped native object. Here the "native pointer" is only a unique number; the
-    /// engine stand-in zeroes it when the object is destroyed, which is how callers see death.
-    /// </summary>
+    /// <summary>Base of every wrapped object; its fake pointer is zeroed on destroy, which is how callers see death.</summary>
     public class Il2CppObjectBase
     {
         private IntPtr _pointer;
@@ -23,16 +19,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         /// <summary>Null when the object is of another type or already destroyed.</summary>
         public T? TryCast<T>() where T : Il2CppObjectBase => _pointer == IntPtr.Zero ? null : this as T;
-
-        public T Cast<T>() where T : Il2CppObjectBase =>
-            TryCast<T>() ?? throw new InvalidCastException($"Can't cast {GetType().Name} to {typeof(T).Name}.");
     }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     /// <summary>A managed array under the IL2CPP array's name.</summary>
-    public class Il2CppReferenceArray<T> : IEnumerable<T> where T : class
+    public class Il2CppReferenceArray<T> where T : class
     {
         private readonly T[] _items;
 
@@ -40,22 +33,13 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(T[] arr) { _items = arr ?? Array.Empty<T>(); }
 
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
-        public int Length => _items.Length;
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] arr) => arr == null ? null : new Il2CppReferenceArray<T>(arr);
-
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Fields
 {
     /// <summary>Only here so the mod's `using` of this namespace compiles.</summary>
-    public class Il2CppValueField<T> where T : struct
-    {
-        public T Value { get; set; }
-    }
+    public class Il2CppValueField<T> where T : struct { }
 }
 
 namespace Il2CppInterop.Runtime.Attributes

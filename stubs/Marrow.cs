@@ -12,10 +12,7 @@ using UnityEngine;
 
 namespace Il2CppSLZ.Marrow.Data
 {
-    /// <summary>
-    /// Kinds of attack, combinable. The values are this stand-in's own: the mod tests
-    /// Piercing | Slicing | Stabbing | Fire (mask 57) as "may fracture".
-    /// </summary>
+    /// <summary>Combinable attack kinds, own values (the mod's fracture mask 57 = Piercing | Slicing | Stabbing | Fire).</summary>
     [Flags]
     public enum AttackType
     {
@@ -40,7 +37,6 @@ namespace Il2CppSLZ.Marrow.Combat
         public Vector3 normal;
         public Vector3 origin;
         public AttackType attackType;
-        public Collider collider;
     }
 }
 
@@ -83,15 +79,9 @@ namespace Il2CppSLZ.Marrow
     /// <summary>Marrow's hit receiver on a collider's object.</summary>
     public class ImpactProperties : MonoBehaviour
     {
-        /// <summary>The last attack received; stands for the game's own hit handling.</summary>
-        public Attack LastAttack { get; private set; }
-
         // Never inlined, so the mod's Harmony postfix on it always runs.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ReceiveAttack(Attack attack)
-        {
-            LastAttack = attack;
-        }
+        public void ReceiveAttack(Attack attack) { }
     }
 
     /// <summary>A hand pose asset; the stand-in carries no pose data.</summary>

@@ -19,34 +19,25 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
             Version = version;
             Author = author;
-            DownloadLink = downloadLink;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     /// <summary>Which game the mod is for; null means any.</summary>
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     /// <summary>One console line per message, tagged by level.</summary>
@@ -60,8 +51,7 @@ namespace MelonLoader
     public static class MelonPreferences
     {
         private static readonly Dictionary<string, MelonPreferences_Category> _categories = new();
-        // Raw values read from the file: category identifier -> key -> text. Read once, on the
-        // first CreateCategory, so entries created later pick up what an earlier run saved.
+        // Values an earlier run saved (category -> key -> text), read once on the first CreateCategory.
         private static Dictionary<string, Dictionary<string, string>> _saved;
 
         /// <summary>The file lives under the working folder, as MelonLoader keeps it under the game folder.</summary>
@@ -72,7 +62,7 @@ namespace MelonLoader
             _saved ??= ReadFile();
             if (_categories.TryGetValue(identifier, out var existing)) return existing;
             _saved.TryGetValue(identifier, out var savedValues);
-            var category = new MelonPreferences_Category(identifier, displayName, savedValues);
+            var category = new MelonPreferences_Category(identifier, savedValues);
             _categories[identifier] = category;
             return category;
         }
@@ -158,15 +148,13 @@ namespace MelonLoader
         private readonly List<MelonPreferences_Entry> _order = new();
         private readonly Dictionary<string, string> _savedValues;
 
-        internal MelonPreferences_Category(string identifier, string displayName, Dictionary<string, string> savedValues)
+        internal MelonPreferences_Category(string identifier, Dictionary<string, string> savedValues)
         {
             Identifier = identifier;
-            DisplayName = displayName;
             _savedValues = savedValues;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
         /// <summary>Entries in creation order, which is the order they are saved in.</summary>
         public IReadOnlyList<MelonPreferences_Entry> Entries => _order;
 

@@ -17,7 +17,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine.Audio
 {
-    // Only a type to point at; the stand-in has no mixer.
+    // Only here so the mod's `using UnityEngine.Audio;` compiles.
     public class AudioMixerGroup : Object { }
 }
 
@@ -31,21 +31,18 @@ namespace UnityEngine
 {
     // ---- maths ----
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -78,13 +75,6 @@ namespace UnityEngine
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
             Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-        }
-
         public static Vector3 ClampMagnitude(Vector3 v, float maxLength) =>
             v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
 
@@ -106,41 +96,17 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        // Unity compares with a tolerance, so tiny float noise still counts as equal.
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
-        public bool Equals(Vector3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
-        public override bool Equals(object other) => other is Vector3 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x, y, z, w;
 
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Unity applies Z, then X, then Y (q = Ry * Rx * Rz); the angles are read back from
-                // the rotated basis vectors.
-                Vector3 f = this * Vector3.forward, r = this * Vector3.right, u = this * Vector3.up;
-                float sx = Mathf.Clamp(-f.y, -1f, 1f);
-                float ex = MathF.Asin(sx), ey, ez;
-                if (MathF.Abs(sx) < 0.99999f) { ey = MathF.Atan2(f.x, f.z); ez = MathF.Atan2(r.y, u.y); }
-                else { ey = MathF.Atan2(-r.z, r.x); ez = 0f; } // gimbal lock: Y takes the whole turn
-                return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
-        private static float Wrap360(float a) { a %= 360f; return a < 0f ? a + 360f : a + 0f; } // + 0 turns -0 into 0
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -150,11 +116,10 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
         }
 
+        // Unity applies Z, then X, then Y.
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -205,7 +170,6 @@ namespace UnityEngine
         }
 
         public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
 
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
         {
@@ -226,12 +190,6 @@ namespace UnityEngine
             if (d > 0.9995f) return Nlerp(a, b, t);
             float th = MathF.Acos(d), s = MathF.Sin(th), wa = MathF.Sin((1f - t) * th) / s, wb = MathF.Sin(t * th) / s;
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
         }
 
         public void ToAngleAxis(out float angle, out Vector3 axis)
@@ -260,10 +218,8 @@ namespace UnityEngine
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
-        public bool Equals(Quaternion o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
+        public override bool Equals(object other) => other is Quaternion o && x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => FormattableString.Invariant($"({x:F5}, {y:F5}, {z:F5}, {w:F5})");
     }
 
     public static class Mathf
@@ -271,41 +227,25 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Sin(float f) => MathF.Sin(f);
-        public static float Cos(float f) => MathF.Cos(f);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Acos(float f) => MathF.Acos(f);
         // Halves go to the even number, as in Unity.
         public static float Round(float f) => MathF.Round(f);
         // Unity gives 1 for zero.
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
-        public static bool Approximately(float a, float b) =>
-            MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-
-        public static float DeltaAngle(float current, float target)
-        {
-            float d = Repeat(target - current, 360f);
-            return d > 180f ? d - 360f : d;
-        }
     }
 
     public struct Color
@@ -317,10 +257,6 @@ namespace UnityEngine
 
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
-        public static Color red => new(1f, 0f, 0f, 1f);
-        public static Color green => new(0f, 1f, 0f, 1f);
-        public static Color blue => new(0f, 0f, 1f, 1f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
 
         public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
 
@@ -353,12 +289,10 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
         internal static Bounds FromMinMax(Vector3 min, Vector3 max) => new((min + max) * 0.5f, max - min);
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
     // Unity's xorshift128 generator, seeded the same way each run, so runs repeat exactly.
@@ -421,8 +355,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
         // No layer names exist here, so every lookup misses.
         public static int NameToLayer(string layerName) => -1;
     }
@@ -458,15 +390,13 @@ namespace UnityEngine
 
         private static bool IsDead(Object o) => o is null || o.Pointer == IntPtr.Zero;
 
-        // Unity semantics: a destroyed object compares equal to null and is false.
+        // Unity semantics: a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b) => IsDead(a) || IsDead(b) ? IsDead(a) && IsDead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsDead(o);
 
         // Equals stays reference identity so objects, dead or alive, work as dictionary keys.
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => IsDead(this) ? "null" : $"{name} ({GetType().FullName})";
 
         // Destroys at once, not at the end of the frame as Unity does.
         public static void Destroy(Object obj)
@@ -477,29 +407,21 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() => ClearPointer();
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            original is GameObject go ? Instantiate(original, go.transform.position, go.transform.rotation)
-            : original is Component c ? Instantiate(original, c.transform.position, c.transform.rotation)
-            : Instantiate(original, Vector3.zero, Quaternion.identity);
-
+        // GameObjects only: the mod instantiates nothing else.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             if (IsDead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is Material mat) return (T)(Object)new Material(mat);
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject
+            GameObject source = original as GameObject
                 ?? throw new NotSupportedException($"The stand-in can't instantiate a {original.GetType().Name}.");
             Dictionary<Object, Object> map = Cloner.CloneHierarchy(source);
             var root = (GameObject)map[source];
             root.name = source.name + "(Clone)";
             root.transform.SetPositionAndRotation(position, rotation);
-            return (T)map[original];
+            return (T)(Object)root;
         }
     }
 
-    // Deep copy of a GameObject hierarchy for Instantiate. Component fields are copied by
-    // reflection; references into the copied hierarchy are pointed at the copies, other Unity
-    // objects (materials, clips) stay shared, lists, dictionaries and arrays are copied. Fields
-    // marked [NonSerialized] are left at their defaults, as Unity does not serialize them.
+    // Deep copy of a hierarchy: fields copied by reflection, inner references remapped, [NonSerialized] left default.
     internal static class Cloner
     {
         public static Dictionary<Object, Object> CloneHierarchy(GameObject source)
@@ -583,8 +505,6 @@ namespace UnityEngine
         // Set on the roots an AssetBundle reads: prefab assets live outside the scene.
         internal bool IsAsset;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -595,7 +515,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _activeSelf = value;
 
         internal IReadOnlyList<Component> Components => _components;
@@ -624,9 +543,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponentOfType(typeof(T));
 
-        // Stand-in types are made through their parameterless constructor. Any other type is one of
-        // the mod's injected classes: it is made through its (IntPtr) constructor with a fresh
-        // pointer, and only if ClassInjector registered it, as in the real runtime.
+        // Stand-in types via their parameterless constructor; the mod's via (IntPtr), once ClassInjector registered them.
         internal Component AddComponentOfType(Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
@@ -653,21 +570,21 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
-        // Self first, then children depth first; inactive objects only when asked.
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        // Self first, then children depth first; inactive objects are skipped.
+        public T[] GetComponentsInChildren<T>()
         {
             var found = new List<T>();
-            Collect(this, found, includeInactive);
+            Collect(this, found);
             return found.ToArray();
         }
 
-        private static void Collect<T>(GameObject go, List<T> found, bool includeInactive)
+        private static void Collect<T>(GameObject go, List<T> found)
         {
-            if (!includeInactive && !go._activeSelf) return;
+            if (!go._activeSelf) return;
             found.AddRange(go._components.OfType<T>());
-            for (int i = 0; i < go.transform.childCount; i++) Collect(go.transform.GetChild(i).gameObject, found, includeInactive);
+            for (int i = 0; i < go.transform.childCount; i++) Collect(go.transform.GetChild(i).gameObject, found);
         }
 
         internal override void DestroyNow()
@@ -694,8 +611,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
         public T[] GetComponents<T>() => Owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Owner.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>() => Owner.GetComponentsInChildren<T>();
 
         internal override void DestroyNow()
         {
@@ -710,7 +627,6 @@ namespace UnityEngine
         public Behaviour() { }
         public Behaviour(IntPtr pointer) : base(pointer) { }
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -721,8 +637,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)GameObject.CreateWrapped(typeof(T));
     }
 
@@ -745,7 +659,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -759,20 +672,15 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         // Per-axis product up the chain; skew from rotated non-uniform parents is ignored.
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent == null ? this : _parent.root;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -825,12 +733,7 @@ namespace UnityEngine
             return Div(Quaternion.Inverse(_localRotation) * (q - _localPosition), _localScale);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Rotate(eulers.x, eulers.y, eulers.z, relativeTo);
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
         {
             Quaternion e = Quaternion.Euler(xAngle, yAngle, zAngle);
             if (relativeTo == Space.Self) localRotation = _localRotation * e;
@@ -849,7 +752,7 @@ namespace UnityEngine
 
     // ---- animation, rendering, audio ----
 
-    // Keys joined by straight lines (Unity uses tangents); clamped outside the keys.
+    // Keys kept in time order; nothing evaluates the curve here.
     public class AnimationCurve
     {
         private readonly List<(float time, float value)> _keys = new();
@@ -862,27 +765,12 @@ namespace UnityEngine
             _keys.Insert(i, (time, value));
             return i;
         }
-
-        public float Evaluate(float time)
-        {
-            if (_keys.Count == 0) return 0f;
-            if (time <= _keys[0].time) return _keys[0].value;
-            for (int i = 1; i < _keys.Count; i++)
-            {
-                if (time > _keys[i].time) continue;
-                var (t0, v0) = _keys[i - 1];
-                var (t1, v1) = _keys[i];
-                return v0 + (v1 - v0) * (time - t0) / (t1 - t0);
-            }
-            return _keys[^1].value;
-        }
     }
 
-    // A parameter store only: there are no clips, so Update changes nothing.
+    // A parameter store only (bools kept as 0/1): there are no clips, so Update changes nothing.
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> _floats = new();
-        private readonly Dictionary<int, bool> _bools = new();
         private readonly Dictionary<int, int> _ints = new();
 
         // FNV-1a: stable across runs (unlike string.GetHashCode).
@@ -894,27 +782,20 @@ namespace UnityEngine
         }
 
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public void SetBool(int id, bool value) => _ints[id] = value ? 1 : 0;
         public void SetInteger(int id, int value) => _ints[id] = value;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public int GetInteger(int id) => _ints.TryGetValue(id, out int v) ? v : 0;
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public void Update(float deltaTime) { }
     }
 
-    // Shader properties as a name→value table. A material "has" only the properties it was made
-    // with (by the bundle reader, or copied), so HasProperty is false for any other name.
+    // Shader properties as a name→value table; HasProperty is true only for those it was made with.
     public class Material : Object
     {
         private readonly HashSet<string> _declared = new();
         private readonly Dictionary<string, object> _values = new();
-        private readonly HashSet<string> _keywords = new();
 
         internal Material() { }
 
@@ -925,7 +806,6 @@ namespace UnityEngine
             enableInstancing = source.enableInstancing;
             _declared.UnionWith(source._declared);
             foreach (var kv in source._values) _values[kv.Key] = kv.Value;
-            _keywords.UnionWith(source._keywords);
         }
 
         public bool enableInstancing { get; set; }
@@ -944,34 +824,12 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _values[name] = value;
         public Color GetColor(string name) => _values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+        public void EnableKeyword(string keyword) { } // nothing is rendered here
     }
 
     public class Renderer : Component
     {
-        private Material _shared;
-        [NonSerialized] private bool _ownsMaterial;
-
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get => _shared; set { _shared = value; _ownsMaterial = false; } }
-
-        // Like Unity, the first read gives this renderer its own copy of the shared material.
-        public Material material
-        {
-            get
-            {
-                if (!_ownsMaterial && _shared != null)
-                {
-                    _shared = new Material(_shared) { name = _shared.name + " (Instance)" };
-                    _ownsMaterial = true;
-                }
-                return _shared;
-            }
-            set { _shared = value; _ownsMaterial = true; }
-        }
+        public Material sharedMaterial { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer { }
@@ -984,18 +842,12 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
 
         // Nothing is heard here: the sound is printed as one line instead.
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
             Console.WriteLine(FormattableString.Invariant($"[sound] {gameObject.name}: {clip.name} volume={volumeScale:0.00} pitch={pitch:0.00}"));
@@ -1006,7 +858,6 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object
     {
-        public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
         public float dynamicFriction { get; set; } = 0.6f;
         public float staticFriction { get; set; } = 0.6f;
@@ -1035,17 +886,16 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        // Velocity changes waiting for the next step, and what the last step applied from forces
-        // and contacts (the joint stand-in reports these).
+        // Velocity changes for the next step, and what the last step applied (the joint stand-in reports these).
         [NonSerialized] internal Vector3 PendingDv, PendingDw, TookDv, TookDw;
         [NonSerialized] private float _inertia;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => PendingDv += Change(force, mode, mass);
+        public void AddForce(Vector3 force, ForceMode mode) => PendingDv += Change(force, mode, mass);
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => PendingDw += Change(torque, mode, Inertia);
+        public void AddTorque(Vector3 torque, ForceMode mode) => PendingDw += Change(torque, mode, Inertia);
 
         // The linear part plus the turn from the lever arm about the centre of mass.
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
         {
             Vector3 dv = Change(force, mode, mass);
             PendingDv += dv;
@@ -1060,8 +910,7 @@ namespace UnityEngine
             _ => v
         };
 
-        // One scalar moment of inertia, the average of a solid box's over the world box of the
-        // attached colliders (a 0.2 m cube without any); recomputed each step.
+        // One scalar inertia from the attached colliders' world box (a 0.2 m cube without any); recomputed each step.
         internal float Inertia
         {
             get
@@ -1089,8 +938,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
-        // Shared, not copied per collider as in Unity.
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
 
         // The Rigidbody on this object or its nearest ancestor that has one.
         public Rigidbody attachedRigidbody
@@ -1138,13 +985,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds WorldBounds() => SphereBounds(center, center, radius);
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -1161,16 +1001,14 @@ namespace UnityEngine
         }
     }
 
-    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+    public struct SoftJointLimit { public float limit; }
     public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
 
-    // Joints are not solved. The current force and torque report what this object's own
-    // Rigidbody took in the last physics step from forces and contacts (gravity excluded).
+    // Joints are not solved; current force and torque report what this Rigidbody took last step (gravity excluded).
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
-        public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public float breakForce { get; set; } = float.PositiveInfinity;
@@ -1199,11 +1037,7 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
-        public float separation { get; internal set; }
     }
 
     public class Collision
@@ -1212,14 +1046,9 @@ namespace UnityEngine
 
         // The other collider (the static surface).
         public Collider collider { get; internal set; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
         public Vector3 impulse { get; internal set; }
-        public Vector3 relativeVelocity { get; internal set; }
         public int contactCount => Contacts.Length;
         public ContactPoint GetContact(int index) => Contacts[index];
-        public ContactPoint[] contacts => (ContactPoint[])Contacts.Clone();
     }
 
     public struct RaycastHit
@@ -1229,14 +1058,11 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    // Plain physics: bodies integrate forces and gravity and land on static box colliders (world
-    // boxes against world boxes); bodies don't meet each other; rays hit box colliders only.
+    // Plain physics: bodies land on static boxes (world AABBs) but never meet each other; rays hit box colliders only.
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
         internal static readonly List<Rigidbody> Bodies = new();
         internal static readonly List<Collider> Colliders = new();
         private static readonly HashSet<(Collider, Collider)> _ignored = new();
@@ -1244,7 +1070,7 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (collider1 == null || collider2 == null) return;
             if (ignore) { _ignored.Add((collider1, collider2)); _ignored.Add((collider2, collider1)); }
@@ -1253,13 +1079,12 @@ namespace UnityEngine
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => _ignored.Contains((collider1, collider2));
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         // Nearest enabled BoxCollider of a live scene object on a layer in the mask.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             Vector3 dir = direction.normalized;
@@ -1336,8 +1161,7 @@ namespace UnityEngine
                 rb.PendingDv = rb.PendingDw = rb.TookDv = rb.TookDw = Vector3.zero;
             }
 
-            // New poses come from the poses before the step, and are set parents first, so a
-            // body nested under another still ends where its own motion takes it.
+            // New poses come from pre-step poses and are set parents first, so nested bodies follow their own motion.
             bodies.Sort((a, b) => Depth(a.transform).CompareTo(Depth(b.transform)));
             var poses = new (Vector3 pos, Quaternion rot)[bodies.Count];
             for (int i = 0; i < bodies.Count; i++)
@@ -1383,8 +1207,7 @@ namespace UnityEngine
 
         private static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
 
-        // Pushes the body out of the static box along the axis of least overlap, removes the
-        // velocity into the surface, applies Coulomb-like friction and damps the spin.
+        // Pushes out along the axis of least overlap, stops velocity into the surface, applies friction, damps spin.
         private static Collision Resolve(Rigidbody rb, Collider c, Collider s)
         {
             Bounds a = c.bounds, b = s.bounds;
@@ -1415,32 +1238,25 @@ namespace UnityEngine
             rb.angularVelocity *= 0.9f;
             rb.TookDv += v - before;
 
-            // The contact sits on the static face, in the middle of the overlap.
-            Vector3 mid = (Vector3.Max(a.min, b.min) + Vector3.Min(a.max, b.max)) * 0.5f;
-            float face = sign > 0f ? Get(b.max, axis) : Get(b.min, axis);
-            Vector3 point = new(axis == 0 ? face : mid.x, axis == 1 ? face : mid.y, axis == 2 ? face : mid.z);
             return new Collision
             {
                 collider = s,
                 impulse = removed * rb.mass,
-                relativeVelocity = -before,
-                Contacts = new[] { new ContactPoint { point = point, normal = n, thisCollider = c, otherCollider = s, separation = -pen } }
+                Contacts = new[] { new ContactPoint { normal = n } }
             };
         }
     }
 
     // ---- the loop ----
 
-    // The engine's player loop, driven by the example program and tests: one call is one frame
-    // at 90 Hz with exactly one physics step. Messages are found by reflection at any visibility
-    // (the mod declares them private); a behaviour's exception is printed and the loop goes on.
+    // The player loop: one Frame is one 90 Hz frame with one physics step; messages found by reflection, errors printed.
     public static class HostLoop
     {
         internal static readonly List<MonoBehaviour> Behaviours = new();
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new();
         private const float Step = 1f / 90f;
 
-        public static void Frame(Action? onUpdate = null)
+        public static void Frame(Action? onUpdate)
         {
             Time.frameCount++;
             Time.deltaTime = Time.fixedDeltaTime = Step;
@@ -1466,8 +1282,7 @@ namespace UnityEngine
 
         private static void Broadcast(string message)
         {
-            // A snapshot: behaviours made during the pass wait for the next one, and each is
-            // checked again right before its call in case an earlier one destroyed or disabled it.
+            // A snapshot, each behaviour checked again right before its call in case an earlier one destroyed or disabled it.
             foreach (MonoBehaviour mb in Object.LiveOf(Behaviours).ToArray())
                 if (mb.Pointer != IntPtr.Zero && mb.enabled && mb.gameObject != null && mb.gameObject.IsLiveInScene)
                     Send(mb, message);
@@ -1499,29 +1314,7 @@ namespace UnityEngine
 
     // ---- asset bundle ----
 
-    // Reads the project's plain text bundle (no real Unity bundle can exist here). UTF-8, one
-    // item a line; blank lines and # comments are skipped; tokens are separated by whitespace, a
-    // token with spaces is written in double quotes.
-    //   clip NAME [length=SECONDS]   a blank placeholder AudioClip.
-    //   material NAME KEY=VALUE...   a Material having exactly these shader properties; a VALUE
-    //                                of 4 (or 3) comma-separated floats is a colour, 1 a float.
-    //   object PATH [layer=N] [pos=x,y,z] [rot=x,y,z] [scale=x,y,z] [active=false]
-    //                                a GameObject; "A/B/C" is child C of B of root A (parents
-    //                                first); pos/rot/scale are local, rot in euler degrees. Each
-    //                                root is a prefab asset named by its root name, outside the
-    //                                scene until instantiated.
-    //   component PATH TYPE [KEY=VALUE...]
-    //                                adds the stand-in component class named TYPE (simple name,
-    //                                found in this assembly) and sets its fields or properties:
-    //                                numbers and bools invariant, enums by name, Vector3 x,y,z,
-    //                                Quaternion as euler x,y,z, Color r,g,b[,a], other structs
-    //                                their fields in order (SoftJointLimit "limit", JointDrive
-    //                                "spring,damper,maxForce"), arrays comma-separated, @PATH the
-    //                                object at PATH (the GameObject, or its component of the
-    //                                member's type), @@NAME the clip or material asset NAME.
-    //                                References are set once the whole file is read, so they
-    //                                may name objects further down.
-    // LoadAsset finds assets by name (prefabs by root name), ignoring case.
+    // Reads the plain text bundle, one item a line: clip, material, object PATH [k=v], component PATH TYPE [K=V|@PATH|@@ASSET].
     public class AssetBundle : Object
     {
         private readonly Dictionary<string, Object> _assets = new(StringComparer.OrdinalIgnoreCase);

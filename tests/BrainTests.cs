@@ -58,7 +58,18 @@ namespace KinetosNPC.Tests
             Assert.True(Vector3.Distance(Pelvis(0), new Vector3(0f, 1f, 2.2f)) > 1f);
 
             Run("menu Clear All Kinetos NPCs", "player 0 -10 0", "menu Spawn Kinetos NPC",
-                "box 0 1 -6.7 3 2 0.2", "box 0 1 -9.3 3 2 0.2", "box 1.3 1 -8 0.2 2 3", "box -1.3 1 -8 0.2 2 3", "frames 300");
+                "box 0 1 -6.7 3 2 0.2", "box 0 1 -9.3 3 2 0.2", "box 1.3 1 -8 0.2 2 3", "box -1.3 1 -8 0.2 2 3");
+            Transform root = Npc(0).transform.Find(KinetosRigData.AnimationControllerPath);
+            float turned = 0f;
+            Vector3 facing = root.forward;
+            RunUntil(() =>
+            {
+                turned += Vector3.Angle(facing, root.forward);
+                facing = root.forward;
+                return false;
+            }, 300);
+            // Boxed in, a wall ahead turns it away again and again; pressing on would leave it still.
+            Assert.True(turned > 180f, $"turned {turned}");
             Vector3 pelvis = Pelvis(0);
             Assert.InRange(pelvis.x, -1.2f, 1.2f);
             Assert.InRange(pelvis.z, -9.2f, -6.8f);
