@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Il2CppSLZ.Marrow.Data
 {
-    /// <summary>Combinable attack kinds, own values (the mod's fracture mask 57 = Piercing | Slicing | Stabbing | Fire).</summary>
+    /// <summary>Combinable attack kinds, own values (the mod's fracture mask 57 = Piercing | Stabbing | Fire | Explosive).</summary>
     [Flags]
     public enum AttackType
     {
