@@ -1207,19 +1207,20 @@ namespace UnityEngine
 
         private static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
 
-        // Pushes out along the axis of least overlap, stops velocity into the surface, applies friction, damps spin.
+        // Pushes out by the shortest move that separates the boxes, stops velocity into the surface, applies friction, damps spin.
         private static Collision Resolve(Rigidbody rb, Collider c, Collider s)
         {
             Bounds a = c.bounds, b = s.bounds;
             int axis = -1;
-            float pen = float.MaxValue;
+            float pen = float.MaxValue, sign = 1f;
             for (int i = 0; i < 3; i++)
             {
-                float o = MathF.Min(Get(a.max, i), Get(b.max, i)) - MathF.Max(Get(a.min, i), Get(b.min, i));
-                if (o <= 0f) return null;
-                if (o < pen) { pen = o; axis = i; }
+                // Out past either face; a box inside the other along an axis must travel to that face.
+                float up = Get(b.max, i) - Get(a.min, i), down = Get(a.max, i) - Get(b.min, i);
+                if (up <= 0f || down <= 0f) return null;
+                if (up < pen) { pen = up; axis = i; sign = 1f; }
+                if (down < pen) { pen = down; axis = i; sign = -1f; }
             }
-            float sign = Get(a.center, axis) >= Get(b.center, axis) ? 1f : -1f;
             var n = new Vector3(axis == 0 ? sign : 0f, axis == 1 ? sign : 0f, axis == 2 ? sign : 0f);
             rb.transform.position += n * pen;
 
