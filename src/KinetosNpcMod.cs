@@ -180,7 +180,7 @@ namespace KinetosNPC
             {
                 // Rounding to two decimals strips float drift from repeated stepping before it is
                 // saved, e.g. 0.30000001 becomes 0.3.
-                KinetosPreferences.FractureSensitivity.Value = Mathf.Round(val * 100f) * 0.01f;
+                KinetosPreferences.FractureSensitivity.Value = Mathf.Round(val * 100f) / 100f;
                 KinetosPreferences.Save();
             });
 
@@ -210,20 +210,20 @@ namespace KinetosNPC
 
             _tuningPage.CreateFloat("Muscle Strength Mult", colorMain, KinetosPreferences.MuscleStrengthMult.Value, 0.1f, 0.3f, 2.5f, (val) =>
             {
-                KinetosPreferences.MuscleStrengthMult.Value = Mathf.Round(val * 100f) * 0.01f;
+                KinetosPreferences.MuscleStrengthMult.Value = Mathf.Round(val * 100f) / 100f;
                 KinetosPreferences.Save();
             });
 
             _tuningPage.CreateFloat("Walk / Run Speed Mult", colorCyan, KinetosPreferences.MoveSpeedMult.Value, 0.1f, 0.3f, 2.5f, (val) =>
             {
-                KinetosPreferences.MoveSpeedMult.Value = Mathf.Round(val * 100f) * 0.01f;
+                KinetosPreferences.MoveSpeedMult.Value = Mathf.Round(val * 100f) / 100f;
                 KinetosPreferences.Save();
             });
 
             // Volume steps by 0.1 from 0 (silent) up to 1.5.
             _tuningPage.CreateFloat("Sound Volume", Color.white, KinetosPreferences.SoundVolume.Value, 0.1f, 0.0f, 1.5f, (val) =>
             {
-                KinetosPreferences.SoundVolume.Value = Mathf.Round(val * 100f) * 0.01f;
+                KinetosPreferences.SoundVolume.Value = Mathf.Round(val * 100f) / 100f;
                 KinetosPreferences.Save();
             });
         }

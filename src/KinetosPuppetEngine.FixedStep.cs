@@ -4,8 +4,6 @@ namespace KinetosNPC
 {
     public sealed partial class KinetosPuppetEngine
     {
-        private const int GroundRayMask = -2081194553;
-
         /// <summary>
         /// Joint forces while a spawned or healed body settles onto its targets are not impacts,
         /// so fractures are only checked after this many steps.
@@ -168,8 +166,11 @@ namespace KinetosNPC
                     {
                         _targetRoot.rotation = Quaternion.LookRotation(facing.normalized, Vector3.up);
                     }
-                    _targetRoot.position = _getUpPosition;
-                    GroundTargetRoot();
+                    // The get-up spot is the ground under the body now; a heal can start a
+                    // get-up before the unpinned step has grounded the root.
+                    _targetRoot.position = Muscles[0].Rigidbody.position;
+                    this.GroundTargetRoot();
+                    _getUpPosition = _targetRoot.position;
 
                     // The targets still hold the lying pose; it is blended out over the get-up.
                     SampleTargetMappedState();
@@ -189,8 +190,8 @@ namespace KinetosNPC
         }
 
         /// <summary>
-        /// Lets the body drop: no pins, weak muscles. Once it lies still on the ground, the puppet
-        /// takes over unpinned, and gets up from there.
+        /// Lets the body drop: no pins, the muscles as weak as the caller left them. Once it lies
+        /// still on the ground, the puppet takes over unpinned, and gets up from there.
         /// </summary>
         public void ActivateFallBehaviour()
         {
@@ -204,7 +205,6 @@ namespace KinetosNPC
                 var m = Muscles[i];
                 if (m.IsBroken) continue;
                 m.PinWeightMlp = 0f;
-                m.MuscleWeightMlp = UnpinnedMuscleWeightMlp;
                 m.MuscleDamperMlp = 1f;
                 m.MuscleDamperAdd = 0f;
                 m.MaxForceMlp = 1f;
@@ -222,7 +222,7 @@ namespace KinetosNPC
 
             // FallBlend goes from 0 in the air to 1 once the hips are within 0.6 m of the ground.
             float height = float.PositiveInfinity;
-            if (Physics.Raycast(pelvis.position, Vector3.down, out RaycastHit hit, 3.5f, GroundRayMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(pelvis.position, Vector3.down, out RaycastHit hit, 3.5f, KinetosGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 height = hit.distance;
             }

@@ -29,7 +29,8 @@ namespace KinetosNPC
 
     /// <summary>
     /// Paths inside the rig prefab, relative to its root. The muscle order is fixed: 0 is the
-    /// pelvis (root), 3 and 6 the left and right feet, 12 the punching (right) hand.
+    /// pelvis (root), 3 and 6 the left and right feet, 12 the punching (right) hand. Every parent
+    /// comes before its children, since MapMuscle and FixTargetToSampledState walk it in order.
     /// </summary>
     public static class KinetosRigData
     {
@@ -63,13 +64,13 @@ namespace KinetosNPC
             new KinetosMuscleSpec("RThigh", "Ragdoll/RThigh", Pelvis + "/RLegUpper", KinetosMuscleGroup.Leg, isCriticalLegBone: true),
             new KinetosMuscleSpec("RCalf", "Ragdoll/RCalf", Pelvis + "/RLegUpper/RLegCalf", KinetosMuscleGroup.Leg, isCriticalLegBone: true),
             new KinetosMuscleSpec("RFoot", "Ragdoll/RFoot", Pelvis + "/RLegUpper/RLegCalf/RLegAnkle", KinetosMuscleGroup.Foot),
+            new KinetosMuscleSpec("Chest", "Ragdoll/Chest", Pelvis + "/Spine1", KinetosMuscleGroup.Spine, isVitalKillZone: true),
             new KinetosMuscleSpec("LUpperArm", "Ragdoll/LUpperArm", Spine3 + "/LArmCollarbone/LArmUpper1", KinetosMuscleGroup.Arm),
             new KinetosMuscleSpec("LForearm", "Ragdoll/LForearm", Spine3 + "/LArmCollarbone/LArmUpper1/LArmUpper2/LArmForearm1", KinetosMuscleGroup.Arm),
-            new KinetosMuscleSpec("LHand", "Ragdoll/LHand", Spine3 + "/LArmCollarbone/LArmUpper1/LArmUpper2/LArmForearm1/LArmForearm2/LArmHand", KinetosMuscleGroup.Hand),
             new KinetosMuscleSpec("RUpperArm", "Ragdoll/RUpperArm", Spine3 + "/RArmCollarbone/RArmUpper1", KinetosMuscleGroup.Arm),
             new KinetosMuscleSpec("RForearm", "Ragdoll/RForearm", Spine3 + "/RArmCollarbone/RArmUpper1/RArmUpper2/RArmForearm1", KinetosMuscleGroup.Arm),
             new KinetosMuscleSpec("RHand", "Ragdoll/RHand", Spine3 + "/RArmCollarbone/RArmUpper1/RArmUpper2/RArmForearm1/RArmForearm2/RArmHand", KinetosMuscleGroup.Hand),
-            new KinetosMuscleSpec("Chest", "Ragdoll/Chest", Pelvis + "/Spine1", KinetosMuscleGroup.Spine, isVitalKillZone: true),
+            new KinetosMuscleSpec("LHand", "Ragdoll/LHand", Spine3 + "/LArmCollarbone/LArmUpper1/LArmUpper2/LArmForearm1/LArmForearm2/LArmHand", KinetosMuscleGroup.Hand),
             new KinetosMuscleSpec("Head", "Ragdoll/Head", Spine3 + "/Neck1/NeckHead", KinetosMuscleGroup.Head, isNeckBone: true, isVitalKillZone: true)
         };
     }

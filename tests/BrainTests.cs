@@ -110,15 +110,15 @@ namespace KinetosNPC.Tests
         public void SoundVolumeScalesAndMutesHitSounds()
         {
             Run("menu Spawn Kinetos NPC", "frames 40");
-            Assert.Contains("kinetos_vital_hit volume=0.85", Run("hit 0 7 1"));
-            Assert.Contains("kinetos_vital_hit volume=0.43", Run("menu Sound Volume 0.5", "hit 0 7 1"));
-            Assert.DoesNotContain("[sound]", Run("menu Sound Volume 0", "hit 0 7 1"));
+            Assert.Contains("kinetos_vital_hit volume=0.85", Run("hit 0 8 1"));
+            Assert.Contains("kinetos_vital_hit volume=0.43", Run("menu Sound Volume 0.5", "hit 0 8 1"));
+            Assert.DoesNotContain("[sound]", Run("menu Sound Volume 0", "hit 0 8 1"));
         }
 
         [Fact]
         public void HitFlashesRedAndFadesBackToTheBodyColour()
         {
-            Run("menu Spawn Kinetos NPC", "frames 40", "hit 0 7 1");
+            Run("menu Spawn Kinetos NPC", "frames 40", "hit 0 8 1");
             Color grey = KinetosAssets.ResolveStyleColor(KinetosColorStyle.OriginalKinetosGrey);
             Assert.True(BodyColor(0).r > 0.9f && BodyColor(0).g < 0.2f);
             Run("frames 10");
@@ -143,11 +143,11 @@ namespace KinetosNPC.Tests
         [Fact]
         public void HeadHitBreaksTheNeckAndChestHitKills()
         {
-            Run("menu Spawn Squad (4x)", "frames 40", "hit 0 14 4", "hit 1 13 4", "menu Bone Fractures (Crack!) false", "hit 2 14 4");
+            Run("menu Spawn Squad (4x)", "frames 40", "hit 0 14 4", "hit 1 7 4", "menu Bone Fractures (Crack!) false", "hit 2 14 4");
             Assert.True(Engine(0).Muscles[14].IsBroken);
             Assert.False(Npc(0).IsAlive);
             Assert.False(Npc(1).IsAlive);
-            Assert.False(Engine(1).Muscles[13].IsBroken);
+            Assert.False(Engine(1).Muscles[7].IsBroken);
             Assert.False(Npc(2).IsAlive);
             Assert.False(Engine(2).Muscles[14].IsBroken);
 

@@ -32,6 +32,20 @@ namespace KinetosNPC.Tests
         }
 
         [Fact]
+        public void HealLeavesAStandingBodyStandingWhereItIs()
+        {
+            Run("player 20 20 0", "menu Spawn Kinetos NPC", "frames 30", "menu Heal & Revive All NPCs");
+            float lowest = float.MaxValue;
+            for (int i = 0; i < 100; i++)
+            {
+                Run("frames 1");
+                lowest = Mathf.Min(lowest, Pelvis(0).y);
+            }
+            Assert.True(lowest > 0.5f);
+            Assert.True(Vector3.Distance(Pelvis(0), new Vector3(20f, 1f, 22.2f)) < 0.3f);
+        }
+
+        [Fact]
         public void StaysDownWithAutoGetUpOff()
         {
             Run("menu Auto Get Up From Floor false", "menu Euphoria Stagger Steps false", "menu Spawn Kinetos NPC", "frames 40", "hit 0 0 7", "frames 600");

@@ -39,11 +39,13 @@ namespace KinetosNPC.Tests
         [Fact]
         public void MenuSettingsAreSavedToThePreferencesFile()
         {
-            Run("menu Sound Volume 0.7", "menu Behavior Mode PanicFlee", "menu Bone Fractures (Crack!) false");
+            // A file left by an earlier run must not pass for this one's saves.
+            if (File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
+            Run("menu Sound Volume 0.4", "menu Behavior Mode PanicFlee", "menu Bone Fractures (Crack!) false");
 
             string saved = File.ReadAllText(MelonPreferences.FilePath);
             Assert.Contains("[KinetosNPC_v1]", saved);
-            Assert.Contains("SoundVolume = 0.7", saved);
+            Assert.Contains("SoundVolume = 0.4", saved);
             Assert.Contains("AiMode = \"PanicFlee\"", saved);
             Assert.Contains("EnableBoneFractures = false", saved);
         }
