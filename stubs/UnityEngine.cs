@@ -2,7 +2,8 @@
 // the members the mod, the example and tests call. It has real vector/quaternion maths, a
 // transform hierarchy, a small rigidbody integrator that lands bodies on static boxes, box
 // raycasts, a frame loop that sends Unity's messages, and a reader for the project's plain text
-// "asset bundle". Joints are not solved, nothing is rendered and no sound is played.
+// "asset bundle". Joints only keep their bodies together (a linear limit); their rotation and drives
+// are not solved. Nothing is rendered and no sound is played.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1004,7 +1005,8 @@ namespace UnityEngine
     public struct SoftJointLimit { public float limit; }
     public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
 
-    // Joints are not solved; current force and torque report what this Rigidbody took last step (gravity excluded).
+    // Joints are a linear limit (Physics.HoldJoint), rotation and drives unsolved; current force and torque report
+    // what this Rigidbody took last step (gravity excluded).
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
@@ -1060,13 +1062,15 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
     }
 
-    // Plain physics: bodies land on static boxes (world AABBs) but never meet each other; rays hit box colliders only.
+    // Plain physics: bodies land on static boxes (world AABBs) but never meet each other; joints hold their bodies
+    // together; rays hit box colliders only.
     public static class Physics
     {
         internal static readonly List<Rigidbody> Bodies = new();
         internal static readonly List<Collider> Colliders = new();
         private static readonly HashSet<(Collider, Collider)> _ignored = new();
         private static HashSet<(Collider, Collider)> _touching = new();
+        private const float JointSlack = 0.02f;
 
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
 
@@ -1150,7 +1154,7 @@ namespace UnityEngine
             gravity = new Vector3(0f, -9.81f, 0f);
         }
 
-        // One fixed step: integrate, push out of static boxes, then send the collision messages.
+        // One fixed step: integrate, hold the joints, push out of static boxes, then send the collision messages.
         internal static void Simulate(float dt)
         {
             var bodies = new List<Rigidbody>();
@@ -1182,6 +1186,8 @@ namespace UnityEngine
                 poses[i] = (com - rot * rb.centerOfMass, rot.normalized);
             }
             for (int i = 0; i < bodies.Count; i++) bodies[i].transform.SetPositionAndRotation(poses[i].pos, poses[i].rot);
+            for (int pass = 0; pass < 4; pass++)
+                foreach (Rigidbody rb in bodies) HoldJoint(rb);
 
             var statics = Object.LiveOf(Colliders).Where(c => c is BoxCollider && c.enabled && !c.isTrigger
                 && c.gameObject.IsLiveInScene && c.attachedRigidbody == null).ToList();
@@ -1203,6 +1209,40 @@ namespace UnityEngine
                 foreach (Component mb in body.gameObject.Components.ToArray())
                     if (mb is MonoBehaviour b && b.Pointer != IntPtr.Zero && b.enabled)
                         HostLoop.Send(b, enter ? "OnCollisionEnter" : "OnCollisionStay", collision);
+        }
+
+        // A joint as a linear limit only: a body past the slack from its connected anchor is moved back with its
+        // connected body, each by its inverse mass at that point (a kinematic one takes none), turning about its
+        // centre of mass as a push off-centre would, and the velocity that separates the two points is removed.
+        private static void HoldJoint(Rigidbody rb)
+        {
+            Joint j = rb.GetComponent<Joint>();
+            Rigidbody other = j?.connectedBody;
+            if (other == null) return;
+            Vector3 anchor = other.transform.TransformPoint(j.connectedAnchor), d = rb.position - anchor;
+            float dist = d.magnitude;
+            if (dist <= JointSlack) return;
+            Vector3 n = d / dist, ra = rb.position - rb.worldCenterOfMass, rb2 = anchor - other.worldCenterOfMass;
+            float w = InverseMass(rb, ra, n) + InverseMass(other, rb2, n);
+            Shift(rb, ra, n, -(dist - JointSlack) / w, false);
+            Shift(other, rb2, n, (dist - JointSlack) / w, false);
+            float apart = Vector3.Dot(rb.velocity + Vector3.Cross(rb.angularVelocity, ra) - other.velocity - Vector3.Cross(other.angularVelocity, rb2), n);
+            if (apart <= 0f) return;
+            Shift(rb, ra, n, -apart / w, true);
+            Shift(other, rb2, n, apart / w, true);
+        }
+
+        private static float InverseMass(Rigidbody b, Vector3 r, Vector3 n) => b.isKinematic ? 0f : 1f / b.mass + Vector3.Cross(r, n).sqrMagnitude / b.Inertia;
+
+        // Moves (or, for velocities, pushes) a body by amount along n at the point r from its centre of mass.
+        private static void Shift(Rigidbody b, Vector3 r, Vector3 n, float amount, bool velocity)
+        {
+            if (b.isKinematic) return;
+            Vector3 move = n * (amount / b.mass), turn = Vector3.Cross(r, n) * (amount / b.Inertia);
+            if (velocity) { b.velocity += move; b.angularVelocity += turn; return; }
+            Vector3 com = b.worldCenterOfMass + move;
+            b.rotation = (Quaternion.AngleAxis(turn.magnitude * Mathf.Rad2Deg, turn) * b.rotation).normalized;
+            b.position = com - b.rotation * b.centerOfMass;
         }
 
         private static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);

@@ -21,9 +21,8 @@ namespace KinetosNPC.Tests
         public void StaggerStepsThenFallsLiesAndGetsUp()
         {
             Run("menu Spawn Kinetos NPC", "frames 40");
-            Run("hit 0 11 9", "frames 40");
+            Assert.Contains("kinetos_footstep", Run("hit 0 11 9", "frames 40"));
             Assert.Equal(KinetosBehaviourMode.Stagger, Engine(0).ActiveBehaviour);
-            Assert.Contains("kinetos_footstep", Run("frames 260"));
 
             Assert.True(RunUntil(() => Sub == KinetosSubState.Unpinned, 200));
             Assert.True(Pelvis(0).y < 0.4f);
@@ -43,6 +42,15 @@ namespace KinetosNPC.Tests
             }
             Assert.True(lowest > 0.5f);
             Assert.True(Vector3.Distance(Pelvis(0), new Vector3(20f, 1f, 22.2f)) < 0.3f);
+        }
+
+        [Fact]
+        public void LightHandHitEndsStanding()
+        {
+            Run("menu Spawn Kinetos NPC", "frames 30", "hit 0 12 3", "frames 900");
+            Assert.Equal(KinetosPuppetState.Alive, Engine(0).State);
+            Assert.Equal(KinetosSubState.Puppet, Sub);
+            Assert.Equal(1f, Pelvis(0).y, 1);
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace KinetosNPC.Tests
         [Fact]
         public void ThrownBodyDropsLiesAndGetsUp()
         {
-            Run("menu Euphoria Stagger Steps false", "menu Spawn Kinetos NPC", "frames 40", "grab right 0 12", "frames 2", "release right 3.5 0 0");
+            Run("menu Euphoria Stagger Steps false", "menu Spawn Kinetos NPC", "frames 40", "grab right 0 13", "frames 2", "release right 8 0 0");
             Assert.True(RunUntil(() => Engine(0).SubState == KinetosSubState.Unpinned && Pelvis(0).y < 0.4f, 300));
             Assert.True(RunUntil(() => Engine(0).SubState == KinetosSubState.GetUp, 300));
             Assert.True(RunUntil(() => Engine(0).SubState == KinetosSubState.Puppet && Pelvis(0).y > 0.9f, 300));
