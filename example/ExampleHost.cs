@@ -119,6 +119,11 @@ namespace KinetosExample
                     case "hit": Hit(Npc(args[1]), int.Parse(args[2], Inv), F(args[3]), args.Length > 4 ? args[4] : "Blunt"); break;
                     case "grab": Grab(HandOf(args[1]), Npc(args[2]), int.Parse(args[3], Inv)); break;
                     case "release": Release(HandOf(args[1]), args.Length >= 5 ? new Vector3(F(args[2]), F(args[3]), F(args[4])) : Vector3.zero); break;
+                    case "hand":
+                        Transform hand = HandOf(args[1]).transform;
+                        hand.localPosition = new Vector3(F(args[2]), F(args[3]), F(args[4]));
+                        hand.localRotation = args.Length >= 8 ? Quaternion.Euler(F(args[5]), F(args[6]), F(args[7])) : Quaternion.identity;
+                        break;
                     case "player":
                         _playerRoot.position = new Vector3(F(args[1]), 0f, F(args[2]));
                         _playerRoot.rotation = Quaternion.Euler(0f, F(args[3]), 0f);

@@ -1,6 +1,7 @@
 // Stand-in for the Marrow SDK (SLZ's game framework, as Il2CppInterop exposes it): the player rig,
 // hands, combat attacks and the hit receiver the mod patches, and the grip / interactable types the
-// mod configures on NPC limbs. Only fields the mod touches; none of the game's grab logic.
+// mod configures on NPC limbs. Only fields the mod touches; of the game's grab logic, only a held body
+// following its hand.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -74,6 +75,38 @@ namespace Il2CppSLZ.Marrow
         public GameObject m_CurrentAttachedGO;
         /// <summary>The hand's own body, whose velocity a release throws with.</summary>
         public Rigidbody rb;
+
+        // The game's grip joint: each step the held body keeps the pose relative to the hand it had at the grab,
+        // with the velocity that move implies. Of two hands on one body, the one that moved (or grabbed) last leads.
+        private static readonly Dictionary<Rigidbody, Hand> _leaders = new();
+        private GameObject _gripped;
+        private Vector3 _heldPos, _lastPos;
+        private Quaternion _heldRot, _lastRot;
+
+        private void Update()
+        {
+            Transform hand = transform;
+            Rigidbody body = m_CurrentAttachedGO != null ? m_CurrentAttachedGO.transform.parent?.GetComponent<Rigidbody>() : null;
+            bool grabbed = m_CurrentAttachedGO != _gripped, moved = !hand.position.Equals(_lastPos) || hand.rotation != _lastRot;
+            _gripped = m_CurrentAttachedGO;
+            _lastPos = hand.position;
+            _lastRot = hand.rotation;
+            if (body == null) return;
+            if (grabbed)
+            {
+                _heldPos = Quaternion.Inverse(hand.rotation) * (body.position - hand.position);
+                _heldRot = Quaternion.Inverse(hand.rotation) * body.rotation;
+            }
+            if (grabbed || moved) _leaders[body] = this;
+            if (_leaders[body] != this) return;
+
+            Vector3 pos = hand.position + hand.rotation * _heldPos;
+            Quaternion rot = hand.rotation * _heldRot;
+            (rot * Quaternion.Inverse(body.rotation)).ToAngleAxis(out float angle, out Vector3 axis);
+            body.velocity = (pos - body.position) / Time.deltaTime;
+            body.angularVelocity = axis * ((angle > 180f ? angle - 360f : angle) * Mathf.Deg2Rad / Time.deltaTime);
+            body.transform.SetPositionAndRotation(pos, rot);
+        }
     }
 
     /// <summary>Marrow's hit receiver on a collider's object.</summary>

@@ -84,21 +84,24 @@ namespace KinetosNPC.Tests
             Assert.True(Engine(0).Muscles[0].PinWeightMlp > 0.5f);
         }
 
+        [Fact]
+        public void MovingAHandDragsTheHeldBodyOver()
+        {
+            Run("menu Spawn Kinetos NPC", "frames 40", "grab right 0 12", "frames 2", "hand right 0.3 1.2 -1.5", "frames 30");
+            Assert.True(Engine(0).SubState == KinetosSubState.Unpinned || Engine(0).ActiveBehaviour == KinetosBehaviourMode.Stagger);
+        }
+
         [Theory]
-        [InlineData(2, 90f, true)]   // two hands on a bent neck
-        [InlineData(1, 90f, false)]  // one hand needs torque too
+        [InlineData(2, 95f, true)]   // two hands on a bent neck
+        [InlineData(1, 95f, false)]  // one hand needs torque too
         [InlineData(2, 40f, false)]  // not bent far enough
-        public void HeldNeckBreaksOnlyWhenBentPastTheLimitWithEnoughGrip(int hands, float bend, bool breaks)
+        public void HeldNeckBreaksOnlyWhenBentPastTheLimitWithEnoughGrip(int hands, float roll, bool breaks)
         {
             Run("menu Spawn Kinetos NPC", "frames 40", "grab right 0 14");
             if (hands == 2) Run("grab left 0 14");
-            Run("frames 1");
+            Run("frames 2", $"hand right 0.3 1.2 0.3 0 0 {roll}", "frames 5");
 
-            KinetosMuscleRuntime neck = Engine(0).Muscles[14];
-            neck.Transform.rotation = neck.ConnectedBodyTransform.rotation * neck.DefaultLocalRotation * Quaternion.Euler(bend, 0f, 0f);
-            Run("frames 1");
-
-            Assert.Equal(breaks, neck.IsBroken);
+            Assert.Equal(breaks, Engine(0).Muscles[14].IsBroken);
             Assert.Equal(!breaks, Npc(0).IsAlive);
         }
     }
