@@ -68,7 +68,8 @@ namespace KinetosExample
             Player.LeftHand = _leftHand;
             Player.RightHand = _rightHand;
 
-            // The game ships these poses; AttachLimbGrip looks them up by name.
+            // The game ships these poses once; AttachLimbGrip looks them up by name.
+            if (Resources.FindObjectsOfTypeAll<HandPose>().Length > 0) return;
             foreach (string pose in new[] { "BoxFaceGrip", "BoxEdgeGrip", "BoxCornerGrip", "BoxSandwichGrip" })
             {
                 ScriptableObject.CreateInstance<HandPose>().name = pose;
@@ -139,7 +140,7 @@ namespace KinetosExample
                     default: Console.WriteLine("unknown command: " + args[0]); break;
                 }
             }
-            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is IndexOutOfRangeException || ex is ArgumentException)
             {
                 Console.WriteLine($"bad command '{line}': {ex.Message}");
             }
@@ -232,9 +233,12 @@ namespace KinetosExample
     {
         public static int Main(string[] args)
         {
+            // --quest plays the Quest build: the host then reports Android.
+            bool quest = args.Length > 0 && args[0] == "--quest";
+            if (quest) Application.platform = RuntimePlatform.Android;
             var host = new ExampleHost();
             host.Start();
-            TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+            TextReader input = args.Length > (quest ? 1 : 0) ? new StreamReader(args[quest ? 1 : 0]) : Console.In;
             for (string line; (line = input.ReadLine()) != null;)
             {
                 Console.WriteLine("> " + line);

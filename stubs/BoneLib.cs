@@ -35,8 +35,8 @@ namespace BoneLib
 
     public static class HelperMethods
     {
-        /// <summary>The stand-in host is never the Quest build.</summary>
-        public static bool IsAndroid() => false;
+        /// <summary>True when the host plays the Quest build (the example's --quest).</summary>
+        public static bool IsAndroid() => Application.platform == RuntimePlatform.Android;
     }
 }
 

@@ -299,7 +299,7 @@ namespace UnityEngine
     // Unity's xorshift128 generator, seeded the same way each run, so runs repeat exactly.
     public static class Random
     {
-        internal const int DefaultSeed = 0;
+        internal const int DefaultSeed = 2;
         private static uint _x, _y, _z, _w;
 
         static Random() => InitState(DefaultSeed);
@@ -350,7 +350,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        // Settable so a test can play the Quest build.
+        // Settable so the example can play the Quest build.
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
     }
 

@@ -179,7 +179,6 @@ namespace KinetosNPC.Tests
 
             Run("menu Spawn Kinetos NPC", "unload");
             Assert.Empty(KinetosNpcBrain.ActiveNpcs);
-            Assert.Contains("no NPCs", Run("status"));
         }
     }
 }

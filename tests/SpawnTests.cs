@@ -25,10 +25,12 @@ namespace KinetosNPC.Tests
         [Fact]
         public void ColorStyleChangesOnlyLaterSpawns()
         {
-            Run("menu Spawn Kinetos NPC", "menu Color Style NeonGreen", "menu Spawn Kinetos NPC");
+            Run("menu Spawn Kinetos NPC", "menu Color Style NeonGreen", "menu Spawn Kinetos NPC",
+                "menu Color Style RandomColor", "menu Spawn Kinetos NPC", "menu Spawn Kinetos NPC");
 
             Assert.Equal(KinetosAssets.ResolveStyleColor(KinetosColorStyle.OriginalKinetosGrey), BodyColor(0));
             Assert.Equal(KinetosAssets.ResolveStyleColor(KinetosColorStyle.NeonGreen), BodyColor(1));
+            Assert.NotEqual(BodyColor(2), BodyColor(3));
         }
 
         [Fact]

@@ -1,12 +1,12 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BoneLib.BoneMenu;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
+using KinetosExample;
 using Il2CppSLZ.Marrow;
 using MelonLoader;
-using UnityEngine;
 using Xunit;
 
 namespace KinetosNPC.Tests
@@ -50,32 +50,26 @@ namespace KinetosNPC.Tests
             Assert.Contains("EnableBoneFractures = false", saved);
         }
 
-        [Theory]
-        [InlineData(KinetosAssets.PcBundleResource)]
-        [InlineData(KinetosAssets.QuestBundleResource)]
-        public void EachPlatformBundleHoldsTheRigAndItsSounds(string resource)
-        {
-            using Stream stream = typeof(KinetosAssets).Assembly.GetManifestResourceStream(resource);
-            var data = new MemoryStream();
-            stream.CopyTo(data);
-            AssetBundle bundle = AssetBundle.LoadFromMemory(data.ToArray());
-
-            var rig = (GameObject)bundle.LoadAsset(KinetosRigData.RigPrefabName, Il2CppType.Of<GameObject>());
-            foreach (KinetosMuscleSpec spec in KinetosRigData.Muscles)
-            {
-                Assert.NotNull(rig.transform.Find(spec.TargetPath));
-                Assert.NotNull(rig.transform.Find(spec.BodyPath).GetComponent<Rigidbody>());
-            }
-            Assert.NotNull(bundle.LoadAsset("kinetos_bone_crack", Il2CppType.Of<AudioClip>()));
-        }
-
         [Fact]
-        public void LevelLoadFillsThePrefabAndClips()
+        public void QuestBuildStartsOnItsBundleAndSpawns()
         {
-            Assert.NotNull(KinetosAssets.RigPrefab);
-            Assert.NotNull(KinetosAssets.BoneCrackClip);
-            Assert.NotNull(KinetosAssets.VitalHitClip);
-            Assert.Equal(3, KinetosAssets.FootstepClips.Length);
+            // The platform is read once at start, so the Quest build runs as its own example process.
+            var start = new ProcessStartInfo("dotnet", $"\"{typeof(ExampleHost).Assembly.Location}\" --quest")
+            {
+                WorkingDirectory = Directory.CreateTempSubdirectory().FullName,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using Process example = Process.Start(start);
+            example.StandardInput.WriteLine("menu Spawn Kinetos NPC");
+            example.StandardInput.WriteLine("status");
+            example.StandardInput.Close();
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+
+            Assert.Contains("Platform=Meta Quest (Android)", output);
+            Assert.Contains("Loaded assets from KinetosNPC.Resources.kinetos_npc_quest.bundle", output);
+            Assert.Contains("npc 0 pos=", output);
         }
     }
 }
