@@ -1,5 +1,6 @@
 // Stand-in for BoneLib: the player's rig references, level load hooks, the BoneMenu page tree
-// (pressed by label from the host) and toast notifications (printed to the console).
+// (pressed by label from the host) and toast notifications (printed to the console). The mod
+// reads and builds these; the example host fills the player and fires the hooks.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -201,7 +202,7 @@ namespace BoneLib.BoneMenu
 
 namespace BoneLib.Notifications
 {
-    public enum NotificationType { Information, Warning, Error, Success }
+    public enum NotificationType { Information, Success }
 
     public class Notification
     {

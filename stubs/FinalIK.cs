@@ -1,6 +1,7 @@
 // Stand-in for FinalIK (RootMotion's IK package, as Il2CppInterop exposes it): biped references,
 // FullBodyBipedIK and LookAtIK. The solvers are deliberately simple: foot effectors move their bone
-// by the offset, and the look-at turns the head toward its target by its weight.
+// by the offset, and the look-at turns the head toward its target by its weight. The mod builds
+// both on each NPC and runs their solvers from its engine step.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
@@ -94,15 +95,10 @@ namespace Il2CppRootMotion.FinalIK
             solver.leftFootEffector.bone = references.leftFoot;
             solver.rightFootEffector.bone = references.rightFoot;
         }
-
-        // Like FinalIK, an enabled component solves after animation each frame.
-        private void LateUpdate() => solver.Update();
     }
 
     public class LookAtIK : MonoBehaviour
     {
         public IKSolverLookAt solver = new();
-
-        private void LateUpdate() => solver.Update();
     }
 }

@@ -30,9 +30,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] _items;
 
         public Il2CppReferenceArray(long size) { _items = new T[size]; }
-        public Il2CppReferenceArray(T[] arr) { _items = arr ?? Array.Empty<T>(); }
 
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] { set => _items[index] = value; }
     }
 }
 

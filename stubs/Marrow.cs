@@ -1,7 +1,8 @@
 // Stand-in for the Marrow SDK (SLZ's game framework, as Il2CppInterop exposes it): the player rig,
 // hands, combat attacks and the hit receiver the mod patches, and the grip / interactable types the
 // mod configures on NPC limbs. Only fields the mod touches; of the game's grab logic, only a held body
-// following its hand.
+// following its hand. The mod configures these; the example host builds the rig and hands and
+// sends the attacks.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -123,10 +124,8 @@ namespace Il2CppSLZ.Marrow
     [Flags]
     public enum InteractionOptions
     {
-        None = 0,
         Grippable = 1,
         Hoverable = 2,
-        CanGripOnAwake = 4,
     }
 
     public class Grip : MonoBehaviour
@@ -149,14 +148,13 @@ namespace Il2CppSLZ.Marrow
     public class BoxGrip : Grip
     {
         [Flags]
-        public enum Faces { None = 0, Forward = 1, Back = 2, Up = 4, Down = 8, Left = 16, Right = 32, All = 63 }
-
-        // Edge and corner members are named by the two or three faces they join.
-        [Flags]
-        public enum Edges { None = 0, ForwardUp = 1, ForwardDown = 2, BackUp = 4, BackDown = 8, All = 15 }
+        public enum Faces { Forward = 1, Up = 4, All = 63 }
 
         [Flags]
-        public enum Corners { None = 0, ForwardUpLeft = 1, ForwardUpRight = 2, BackDownLeft = 4, BackDownRight = 8, All = 15 }
+        public enum Edges { All = 15 }
+
+        [Flags]
+        public enum Corners { All = 15 }
 
         public Vector3 primaryMovementAxis;
         public Vector3 secondaryMovementAxis;

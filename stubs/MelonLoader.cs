@@ -1,5 +1,6 @@
 // Stand-in for MelonLoader: the mod base class, the assembly attributes the loader finds the mod by,
-// the console logger, and preferences that persist to UserData/MelonPreferences.cfg.
+// the console logger, and preferences that persist to UserData/MelonPreferences.cfg. The mod derives
+// from and calls these; the example host loads the mod as the loader would.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,15 +82,12 @@ namespace MelonLoader
             File.WriteAllText(FilePath, sb.ToString());
         }
 
-        // TOML-like: strings and enum names quoted, numbers and bools bare and culture-invariant.
+        // TOML-like: enum names quoted, numbers and bools bare and culture-invariant (the mod saves no other kind).
         private static string Format(object value) => value switch
         {
-            null => "\"\"",
             bool b => b ? "true" : "false",
             Enum e => "\"" + e + "\"",
-            string s => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"",
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => "\"" + value + "\"",
+            _ => ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture),
         };
 
         private static Dictionary<string, Dictionary<string, string>> ReadFile()
@@ -119,13 +117,12 @@ namespace MelonLoader
         {
             value = default;
             if (text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\""))
-                text = text.Substring(1, text.Length - 2).Replace("\\\"", "\"").Replace("\\\\", "\\");
+                text = text.Substring(1, text.Length - 2);
             try
             {
                 Type type = typeof(T);
                 object parsed;
-                if (type == typeof(string)) parsed = text;
-                else if (type.IsEnum)
+                if (type.IsEnum)
                 {
                     // Only names count: Enum.Parse would also take numbers that name no member.
                     if (!Enum.TryParse(type, text, true, out parsed) || !Enum.IsDefined(type, parsed)) return false;

@@ -25,7 +25,7 @@ namespace UnityEngine.Audio
 namespace UnityEngine.Playables
 {
     // Only here so the mod's `using UnityEngine.Playables;` compiles.
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { }
 }
 
 namespace UnityEngine
@@ -330,11 +330,11 @@ namespace UnityEngine
 
     public enum Space { World = 0, Self = 1 }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum RotationDriveMode { XYAndZ = 0, Slerp = 1 }
-    public enum JointProjectionMode { None = 0, PositionAndRotation = 1, PositionOnly = 2 }
-    public enum PhysicMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum RotationDriveMode { Slerp = 1 }
+    public enum JointProjectionMode { None = 0 }
+    public enum PhysicMaterialCombine { Average = 0, Minimum = 2 }
+    public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
 
     // ---- time and platform ----
 
@@ -344,7 +344,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 90f;
         public static float fixedDeltaTime { get; internal set; } = 1f / 90f;
-        public static float fixedTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -469,33 +468,13 @@ namespace UnityEngine
             {
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out Object copy) ? copy : o;
-                case Array a:
-                    var arr = (Array)a.Clone();
-                    if (!a.GetType().GetElementType()!.IsValueType)
-                        for (int i = 0; i < arr.Length; i++) arr.SetValue(Remap(a.GetValue(i), map), i);
-                    return arr;
             }
+            // The animator's parameter tables: each copy gets its own.
             Type type = value.GetType();
-            if (!type.IsGenericType) return value;
-            Type def = type.GetGenericTypeDefinition();
-            if (def == typeof(List<>))
-            {
-                var list = (IList)Activator.CreateInstance(type)!;
-                foreach (object item in (IList)value) list.Add(Remap(item, map));
-                return list;
-            }
-            if (def == typeof(Dictionary<,>))
-            {
-                var dict = (IDictionary)Activator.CreateInstance(type)!;
-                foreach (DictionaryEntry e in (IDictionary)value) dict[Remap(e.Key, map)!] = Remap(e.Value, map);
-                return dict;
-            }
-            if (def == typeof(Il2CppReferenceArray<>))
-            {
-                object items = type.GetField("_items", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(value);
-                return Activator.CreateInstance(type, Remap(items, map));
-            }
-            return value;
+            if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(Dictionary<,>)) return value;
+            var dict = (IDictionary)Activator.CreateInstance(type)!;
+            foreach (DictionaryEntry e in (IDictionary)value) dict[Remap(e.Key, map)!] = Remap(e.Value, map);
+            return dict;
         }
     }
 
@@ -679,23 +658,18 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
 
+        // Every caller keeps the local pose (worldPositionStays false).
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == null) p = null; // a destroyed parent counts as none
             if (p != null && p.IsChildOf(this)) return; // no cycles
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
-            if (!worldPositionStays) return;
-            position = pos;
-            rotation = rot;
-            localScale = p == null ? scale : Div(scale, p.lossyScale);
         }
 
         internal void Unlink()
@@ -835,11 +809,8 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer { }
 
-    // A blank placeholder: a name and a length, no samples.
-    public class AudioClip : Object
-    {
-        public float length { get; internal set; }
-    }
+    // A blank placeholder: a name, no samples.
+    public class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
@@ -874,8 +845,6 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public float maxAngularVelocity { get; set; } = 7f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
@@ -936,7 +905,6 @@ namespace UnityEngine
     {
         public Collider() => Physics.Colliders.Add(this);
 
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
 
@@ -958,14 +926,6 @@ namespace UnityEngine
         public Bounds bounds => WorldBounds();
 
         internal virtual Bounds WorldBounds() => new(transform.position, Vector3.zero);
-
-        private protected Bounds SphereBounds(Vector3 localA, Vector3 localB, float radius)
-        {
-            Vector3 s = transform.lossyScale;
-            float r = radius * MathF.Max(MathF.Abs(s.x), MathF.Max(MathF.Abs(s.y), MathF.Abs(s.z)));
-            Vector3 a = transform.TransformPoint(localA), b = transform.TransformPoint(localB), e = new(r, r, r);
-            return Bounds.FromMinMax(Vector3.Min(a, b) - e, Vector3.Max(a, b) + e);
-        }
     }
 
     public class BoxCollider : Collider
@@ -993,13 +953,6 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         // 0, 1, 2 for the X, Y, Z axis.
         public int direction { get; set; } = 1;
-
-        internal override Bounds WorldBounds()
-        {
-            float half = MathF.Max(0f, height * 0.5f - radius);
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            return SphereBounds(center - axis * half, center + axis * half, radius);
-        }
     }
 
     public struct SoftJointLimit { public float limit; }
@@ -1086,7 +1039,7 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        // Nearest enabled BoxCollider of a live scene object on a layer in the mask.
+        // Nearest BoxCollider of a live scene object on a layer in the mask.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -1097,7 +1050,7 @@ namespace UnityEngine
             float best = maxDistance;
             foreach (Collider c in Object.LiveOf(Colliders).ToArray())
             {
-                if (c is not BoxCollider box || !box.enabled || !box.gameObject.IsLiveInScene) continue;
+                if (c is not BoxCollider box || !box.gameObject.IsLiveInScene) continue;
                 if (((layerMask >> box.gameObject.layer) & 1) == 0) continue;
                 if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 if (RayBox(box, origin, dir, out float dist, out Vector3 normal) && dist <= best)
@@ -1145,7 +1098,7 @@ namespace UnityEngine
         private static float Get(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
 
         internal static IEnumerable<Collider> AttachedColliders(Rigidbody rb) =>
-            rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && ReferenceEquals(c.attachedRigidbody, rb));
+            rb.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger && ReferenceEquals(c.attachedRigidbody, rb));
 
         internal static void Reset()
         {
@@ -1176,8 +1129,6 @@ namespace UnityEngine
                 Vector3 v = rb.velocity + rb.PendingDv, w = rb.angularVelocity + rb.PendingDw;
                 rb.PendingDv = rb.PendingDw = Vector3.zero;
                 if (rb.useGravity) v += gravity * dt;
-                v *= Mathf.Clamp01(1f - rb.drag * dt);
-                w *= Mathf.Clamp01(1f - rb.angularDrag * dt);
                 if (w.magnitude > rb.maxAngularVelocity) w = w.normalized * rb.maxAngularVelocity;
                 rb.velocity = v;
                 rb.angularVelocity = w;
@@ -1189,7 +1140,7 @@ namespace UnityEngine
             for (int pass = 0; pass < 4; pass++)
                 foreach (Rigidbody rb in bodies) HoldJoint(rb);
 
-            var statics = Object.LiveOf(Colliders).Where(c => c is BoxCollider && c.enabled && !c.isTrigger
+            var statics = Object.LiveOf(Colliders).Where(c => c is BoxCollider && !c.isTrigger
                 && c.gameObject.IsLiveInScene && c.attachedRigidbody == null).ToList();
             var touching = new HashSet<(Collider, Collider)>();
             var events = new List<(Rigidbody body, Collision collision, bool enter)>();
@@ -1301,7 +1252,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = Time.fixedDeltaTime = Step;
-            Time.time = Time.fixedTime = (float)(Time.frameCount / 90.0); // no drift from summing floats
+            Time.time = (float)(Time.frameCount / 90.0); // no drift from summing floats
             _ = Object.Live; // drops destroyed objects from the registry
             Broadcast("FixedUpdate");
             Physics.Simulate(Step);
@@ -1317,7 +1268,7 @@ namespace UnityEngine
                 Object.Destroy(go);
             Physics.Reset();
             Time.frameCount = 0;
-            Time.time = Time.fixedTime = 0f;
+            Time.time = 0f;
             Random.InitState(Random.DefaultSeed);
         }
 
@@ -1453,11 +1404,8 @@ namespace UnityEngine
             switch (t[0])
             {
                 case "clip":
-                    var clip = new AudioClip { name = t[1] };
-                    foreach (var (k, v) in t.Skip(2).Select(KeyValue))
-                        if (k == "length") clip.length = Floats(v)[0];
-                        else throw new FormatException($"clip has no '{k}'");
-                    _assets[t[1]] = clip;
+                    if (t.Count > 2) throw new FormatException("clip takes no keys");
+                    _assets[t[1]] = new AudioClip { name = t[1] };
                     break;
                 case "material":
                     var mat = new Material { name = t[1] };
@@ -1509,9 +1457,6 @@ namespace UnityEngine
                 {
                     case "layer": go.layer = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "pos": go.transform.localPosition = Vec(v); break;
-                    case "rot": go.transform.localRotation = Quaternion.Euler(Vec(v)); break;
-                    case "scale": go.transform.localScale = Vec(v); break;
-                    case "active": go.SetActive(bool.Parse(v)); break;
                     default: throw new FormatException($"object has no '{k}'");
                 }
             }
@@ -1554,25 +1499,7 @@ namespace UnityEngine
                 if (type.IsAssignableFrom(typeof(GameObject))) return go;
                 return go.Components.FirstOrDefault(type.IsInstanceOfType) ?? throw new FormatException($"'{s[1..]}' has no {type.Name}");
             }
-            if (type == typeof(string)) return s;
-            if (type.IsEnum) return Enum.Parse(type, s, true);
             if (type.IsPrimitive) return Convert.ChangeType(s, type, CultureInfo.InvariantCulture);
-            if (type == typeof(Quaternion)) return Quaternion.Euler(Vec(s));
-            if (type == typeof(Color))
-            {
-                float[] f = Floats(s);
-                return new Color(f[0], f[1], f[2], f.Length > 3 ? f[3] : 1f);
-            }
-            if (type.IsArray)
-            {
-                Type element = type.GetElementType()!;
-                string[] parts = s.Split(',');
-                Array arr = Array.CreateInstance(element, parts.Length);
-                for (int i = 0; i < parts.Length; i++) arr.SetValue(Parse(parts[i], element), i);
-                return arr;
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Il2CppReferenceArray<>))
-                return Activator.CreateInstance(type, Parse(s, type.GetGenericArguments()[0].MakeArrayType()));
             if (type.IsValueType)
             {
                 // Any other struct (Vector3, SoftJointLimit, JointDrive): its fields in declaration order.
