@@ -1173,14 +1173,14 @@ namespace UnityEngine
             Vector3 anchor = other.transform.TransformPoint(j.connectedAnchor), d = rb.position - anchor;
             float dist = d.magnitude;
             if (dist <= JointSlack) return;
-            Vector3 n = d / dist, ra = rb.position - rb.worldCenterOfMass, rb2 = anchor - other.worldCenterOfMass;
-            float w = InverseMass(rb, ra, n) + InverseMass(other, rb2, n);
+            Vector3 n = d / dist, ra = rb.position - rb.worldCenterOfMass, rOther = anchor - other.worldCenterOfMass;
+            float w = InverseMass(rb, ra, n) + InverseMass(other, rOther, n);
             Shift(rb, ra, n, -(dist - JointSlack) / w, false);
-            Shift(other, rb2, n, (dist - JointSlack) / w, false);
-            float apart = Vector3.Dot(rb.velocity + Vector3.Cross(rb.angularVelocity, ra) - other.velocity - Vector3.Cross(other.angularVelocity, rb2), n);
+            Shift(other, rOther, n, (dist - JointSlack) / w, false);
+            float apart = Vector3.Dot(rb.velocity + Vector3.Cross(rb.angularVelocity, ra) - other.velocity - Vector3.Cross(other.angularVelocity, rOther), n);
             if (apart <= 0f) return;
             Shift(rb, ra, n, -apart / w, true);
-            Shift(other, rb2, n, apart / w, true);
+            Shift(other, rOther, n, apart / w, true);
         }
 
         private static float InverseMass(Rigidbody b, Vector3 r, Vector3 n) => b.isKinematic ? 0f : 1f / b.mass + Vector3.Cross(r, n).sqrMagnitude / b.Inertia;
