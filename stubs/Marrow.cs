@@ -81,8 +81,8 @@ namespace Il2CppSLZ.Marrow
         // with the velocity that move implies. Of two hands on one body, the one that moved (or grabbed) last leads.
         private static readonly Dictionary<Rigidbody, Hand> _leaders = new();
         private GameObject _gripped;
-        private Vector3 _heldPos, _lastPos;
-        private Quaternion _heldRot, _lastRot;
+        private Vector3 _heldPos, _lastPos, _placedPos;
+        private Quaternion _heldRot, _lastRot, _placedRot;
 
         private void Update()
         {
@@ -98,15 +98,22 @@ namespace Il2CppSLZ.Marrow
                 _heldPos = Quaternion.Inverse(hand.rotation) * (body.position - hand.position);
                 _heldRot = Quaternion.Inverse(hand.rotation) * body.rotation;
             }
-            if (grabbed || moved) _leaders[body] = this;
+            if (grabbed || moved)
+            {
+                // A hand that takes the lead moves the body on from where it is now.
+                if (grabbed || _leaders.GetValueOrDefault(body) != this) (_placedPos, _placedRot) = (body.position, body.rotation);
+                _leaders[body] = this;
+            }
             if (_leaders[body] != this) return;
 
+            // The velocity is the hand's move since it last placed the body, not the sag physics gave it since.
             Vector3 pos = hand.position + hand.rotation * _heldPos;
             Quaternion rot = hand.rotation * _heldRot;
-            (rot * Quaternion.Inverse(body.rotation)).ToAngleAxis(out float angle, out Vector3 axis);
-            body.velocity = (pos - body.position) / Time.deltaTime;
+            (rot * Quaternion.Inverse(_placedRot)).ToAngleAxis(out float angle, out Vector3 axis);
+            body.velocity = (pos - _placedPos) / Time.deltaTime;
             body.angularVelocity = axis * ((angle > 180f ? angle - 360f : angle) * Mathf.Deg2Rad / Time.deltaTime);
             body.transform.SetPositionAndRotation(pos, rot);
+            (_placedPos, _placedRot) = (pos, rot);
         }
     }
 

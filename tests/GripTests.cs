@@ -78,6 +78,19 @@ namespace KinetosNPC.Tests
         }
 
         [Fact]
+        public void LiftedBodyHangsUnderTheHandAndFallsWhenLetGo()
+        {
+            Run("menu Euphoria Stagger Steps false", "menu Spawn Kinetos NPC", "grab right 0 14", "hand right 0 3 0.5", "frames 20",
+                "hand right 0 6 0.5", "frames 60");
+            Assert.True(Pelvis(0).y < Engine(0).Muscles[14].Transform.position.y - 0.5f);
+
+            float released = Pelvis(0).y;
+            Run("release right");
+            Assert.True(RunUntil(() => Pelvis(0).y > released + 0.01f || Pelvis(0).y < 0.5f, 120));
+            Assert.True(Pelvis(0).y < 0.5f);
+        }
+
+        [Fact]
         public void SlowReleaseIsNoThrow()
         {
             Run("menu Spawn Kinetos NPC", "frames 40", "grab right 0 12", "frames 2", "release right 0 0 1", "frames 1");
