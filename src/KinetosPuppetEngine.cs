@@ -1198,6 +1198,8 @@ namespace KinetosNPC
                 m.MuscleDamperAdd = 0f;
                 m.MaxForceMlp = 1f;
                 m.MappingWeightMlp = 1f;
+                // A heal mid-stagger ends the stagger, so its balance drive on the feet stops too.
+                if (m.Spec.Group == KinetosMuscleGroup.Foot) m.Joint.targetAngularVelocity = Vector3.zero;
             }
 
             ActiveBehaviour = KinetosBehaviourMode.Puppet;

@@ -45,6 +45,17 @@ namespace KinetosNPC.Tests
         }
 
         [Fact]
+        public void HealDuringStaggerStopsTheFeetBalanceDrive()
+        {
+            Run("menu Spawn Kinetos NPC", "frames 40", "hit 0 11 9");
+            Assert.True(RunUntil(() => Engine(0).Muscles[3].Joint.targetAngularVelocity.sqrMagnitude > 0f, 60));
+            Run("menu Heal & Revive All NPCs", "frames 200");
+            Assert.Equal(KinetosSubState.Puppet, Sub);
+            Assert.Equal(Vector3.zero, Engine(0).Muscles[3].Joint.targetAngularVelocity);
+            Assert.Equal(Vector3.zero, Engine(0).Muscles[6].Joint.targetAngularVelocity);
+        }
+
+        [Fact]
         public void LightHandHitEndsStanding()
         {
             Run("menu Spawn Kinetos NPC", "frames 30", "hit 0 12 3", "frames 900");
