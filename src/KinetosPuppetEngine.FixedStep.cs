@@ -169,7 +169,7 @@ namespace KinetosNPC
                     // The get-up spot is the ground under the body now; a heal can start a
                     // get-up before the unpinned step has grounded the root.
                     _targetRoot.position = Muscles[0].Rigidbody.position;
-                    this.GroundTargetRoot();
+                    GroundTargetRoot();
                     _getUpPosition = _targetRoot.position;
 
                     // The targets still hold the lying pose; it is blended out over the get-up.

@@ -336,8 +336,7 @@ namespace KinetosNPC
                         continue;
                     }
 
-                    int dist = FindTreeDistance(i, j, parentIdx);
-                    Muscles[i].KinshipDegrees[j] = dist;
+                    Muscles[i].KinshipDegrees[j] = FindTreeDistance(i, j, parentIdx);
                 }
             }
         }
@@ -402,7 +401,7 @@ namespace KinetosNPC
                 // While falling, the target root follows the physical hips before mapping, so the
                 // animation stays where the body is.
                 _targetRoot.position += Muscles[0].Transform.position - Muscles[0].Target.position;
-                this.GroundTargetRoot();
+                GroundTargetRoot();
             }
 
             float mw = Mathf.Clamp01(MappingWeight);
@@ -593,7 +592,7 @@ namespace KinetosNPC
                 // Once mapping has fully taken over, the root follows the body and is snapped to
                 // the ground. The last grounded spot becomes the get-up origin.
                 _targetRoot.position = Muscles[0].Rigidbody.position;
-                this.GroundTargetRoot();
+                GroundTargetRoot();
                 _getUpPosition = _targetRoot.position;
             }
 
@@ -711,7 +710,7 @@ namespace KinetosNPC
                     m.MuscleDamperMlp = 0f;
                     // The foot's damping is replaced by a flat damper equal to the spring, with
                     // only 5% max force. This lets the feet rotate loosely toward balance.
-                    m.MuscleDamperAdd = m.PropMuscleWeight * MuscleSpring * 1f;
+                    m.MuscleDamperAdd = m.PropMuscleWeight * MuscleSpring;
                     m.MaxForceMlp = 0.05f;
 
                     // The balance drive only acts on a foot that touched the ground within the
@@ -752,7 +751,7 @@ namespace KinetosNPC
                 var pos = Muscles[0].Rigidbody.position;
                 pos.y = _targetRoot.position.y;
                 _targetRoot.position = Vector3.Lerp(_targetRoot.position, pos, fdt * 4f);
-                this.GroundTargetRoot();
+                GroundTargetRoot();
 
                 // At full weight and a 0.02 s step this removes about 36% of each body's velocity
                 // per step.
@@ -870,7 +869,7 @@ namespace KinetosNPC
             // The push follows a sine over the step, which is zero at its start and end. It is
             // read from the progress before it is advanced, and it fades out as balance is
             // regained.
-            float pushWeight = Mathf.Sin(prog * (float)Math.PI) * _staggerWeight * (1f - _regainBalanceWeight);
+            float pushWeight = Mathf.Sin(prog * Mathf.PI) * _staggerWeight * (1f - _regainBalanceWeight);
             prog = Mathf.MoveTowards(prog, 1f, fdt * speed);
             _footStepProgress[legIdx] = prog;
 
@@ -917,9 +916,9 @@ namespace KinetosNPC
                 float armWeight = Mathf.Clamp01((angle - 12f) / 38f) * 0.75f * (1f - _regainBalanceWeight);
                 if (armWeight <= 0.01f) return;
 
-                Vector3 targetPosL = lpPos + shoulderDir * 0.42000002f + Quaternion.AngleAxis(_windmillAngle, shoulderDir) * armForward * 0.2688f;
+                Vector3 targetPosL = lpPos + shoulderDir * 0.42f + Quaternion.AngleAxis(_windmillAngle, shoulderDir) * armForward * 0.2688f;
                 // The right arm circles the mirrored axis 92° out of phase with the left.
-                Vector3 targetPosR = rpPos - shoulderDir * 0.42000002f + Quaternion.AngleAxis(-_windmillAngle + 92f, -shoulderDir) * armForward * 0.2688f;
+                Vector3 targetPosR = rpPos - shoulderDir * 0.42f + Quaternion.AngleAxis(-_windmillAngle + 92f, -shoulderDir) * armForward * 0.2688f;
 
                 Quaternion rotArmL = Quaternion.FromToRotation(lHand.position - lUpperArm.position, targetPosL - lUpperArm.position);
                 Quaternion rotArmR = Quaternion.FromToRotation(rHand.position - rUpperArm.position, targetPosR - rUpperArm.position);
@@ -1022,7 +1021,7 @@ namespace KinetosNPC
         {
             if (unpin <= 0f || Muscles[idx].IsBroken) return;
 
-            GetGroupProps(Muscles[idx].Spec.Group, out float up, out float uc, out float ug, out float regainSpeed, out float colRes, out float koDist);
+            GetGroupProps(Muscles[idx].Spec.Group, out _, out _, out _, out _, out float colRes, out _);
             var m = Muscles[idx];
             float colLerp = SubState == KinetosSubState.GetUp ? Mathf.Lerp(GetUpCollisionResistanceMlp, 1f, m.PinWeightMlp) : 1f;
             // The unpin is divided by the collision resistance, floored at 0.2. For example, 0.675
@@ -1166,7 +1165,7 @@ namespace KinetosNPC
             PermanentLegDamage = false;
             _isKilling = false;
             _killTimer = 0f;
-            this.MuscleDamper = 22.63f;
+            MuscleDamper = 22.63f;
             State = KinetosPuppetState.Alive;
             _simFrames = 0;
 
@@ -1395,7 +1394,7 @@ namespace KinetosNPC
 
         private void GroundTargetRoot()
         {
-            if (Physics.Raycast(_targetRoot.position + Vector3.up * 0.85f, Vector3.down, out RaycastHit hit, 3.5f, -2081194553, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(_targetRoot.position + Vector3.up * 0.85f, Vector3.down, out RaycastHit hit, 3.5f, KinetosGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 _targetRoot.position = new Vector3(_targetRoot.position.x, hit.point.y, _targetRoot.position.z);
             }
