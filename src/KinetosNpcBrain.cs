@@ -255,8 +255,8 @@ namespace KinetosNPC
 
             // Prominent kinetic recoil force push based on strike attack origin
             Vector3 kineticDir = attack.direction.sqrMagnitude > 0.001f ? attack.direction.normalized : -attack.normal;
-            float skinned = Mathf.Max(0.5f, attack.damage);
-            float blowForce = Mathf.Clamp(skinned * 14f, 18f, 135f);
+            float damage = Mathf.Max(0.5f, attack.damage);
+            float blowForce = Mathf.Clamp(damage * 14f, 18f, 135f);
             
             limb.Rigidbody.AddForceAtPosition(kineticDir * blowForce, attack.origin, ForceMode.Impulse);
 
@@ -264,13 +264,13 @@ namespace KinetosNPC
             TriggerHitFlash();
             PlaySound(KinetosAssets.VitalHitClip, 0.85f, UnityEngine.Random.Range(0.92f, 1.08f));
 
-            bool fractureIntent = ((int)attack.attackType & FractureAttackMask) != 0 || skinned >= 8f;
+            bool fractureIntent = ((int)attack.attackType & FractureAttackMask) != 0 || damage >= 8f;
 
             if (_engine.IsAlive)
             {
                 if (KinetosPreferences.VitalHeadChestKill.Value && limb.Spec.IsVitalKillZone)
                 {
-                    if (fractureIntent || skinned >= 4f)
+                    if (fractureIntent || damage >= 4f)
                     {
                         if (limb.Spec.IsNeckBone && KinetosPreferences.EnableBoneFractures.Value)
                         {
@@ -295,14 +295,14 @@ namespace KinetosNPC
                     }
                 }
 
-                _bodyHealth -= skinned * (limb.Spec.IsVitalKillZone ? 2.2f : 1f);
+                _bodyHealth -= damage * (limb.Spec.IsVitalKillZone ? 2.2f : 1f);
                 if (_bodyHealth <= 0f)
                 {
                     _engine.Kill();
                 }
                 else
                 {
-                    _engine.UnPin(muscleIdx, Mathf.Clamp(skinned * 0.45f, 1.1f, 6.5f));
+                    _engine.UnPin(muscleIdx, Mathf.Clamp(damage * 0.45f, 1.1f, 6.5f));
                 }
             }
         }
@@ -362,7 +362,7 @@ namespace KinetosNPC
         private void TriggerHitFlash()
         {
             if (_instanceMat == null || _instanceMat.Pointer == IntPtr.Zero) return;
-            _hitFlashTimer = 0.22f;
+            _hitFlashTimer = HitFlashSeconds;
             KinetosAssets.ApplySurfaceProps(_instanceMat, new Color(0.92f, 0.16f, 0.16f, 1f), 0.12f, 0f,
                 new Color(0.25f, 0.02f, 0.02f, 1f));
         }
